@@ -52,7 +52,7 @@ namespace AlviVik
             dataAccess.DeleteProject(proj);
 
             var rootDir = PCLStorage.FileSystem.Current.LocalStorage;
-            PCLStorage.IFolder projDir = await rootDir.GetFolderAsync("Projects");
+            PCLStorage.IFolder projDir = await rootDir.CreateFolderAsync("Projects", PCLStorage.CreationCollisionOption.OpenIfExists);
 
 
             // The CSV file is named after the instrument's serial number, not the project, so

@@ -79,7 +79,7 @@ namespace AlviVik
                 await singleton.SendString("Q");
                 await singleton.SendString("P");
             }
-            else if (singleton.lastPage == "previousprojects" || singleton.lastPage == "measurements")
+            else if (singleton.lastPage == "previous projects" || singleton.lastPage == "measurements")
             {
                 specimenCounter = 1;
                 Device.BeginInvokeOnMainThread(() =>
@@ -817,7 +817,7 @@ namespace AlviVik
             else if (intent == "file")
             {
                 ISaveDialog saveDialog = DependencyService.Get<ISaveDialog>();
-                saveDialog.SaveFileWithDialog(Settings.SerialNumber);
+                saveDialog.SaveFileWithDialog(path);
             }
         }
 

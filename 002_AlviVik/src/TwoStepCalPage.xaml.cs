@@ -432,7 +432,7 @@ namespace AlviVik
             var headers = new Header();
 
             // Exact, case-sensitive matches. Any other lastPage, including null, starts on wave.
-            if (singleton.lastPage == "calLoad")
+            if (singleton.lastPage == "CalLoad")
                 sensorToCal = 0;
             else if (singleton.lastPage == "CalDisp")
                 sensorToCal = 1;
