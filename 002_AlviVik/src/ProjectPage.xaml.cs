@@ -313,11 +313,11 @@ namespace AlviVik
                 case GestureStatus.Completed:
                     // A swipe left moves forward and a swipe right moves back, wrapping around at
                     // the ends. A swipe longer than 500 px jumps to the last or first specimen.
-                    // Swipes are ignored while a test is running. The long swipe jumps update
-                    // specimenCounter without calling GetSpecimen.
+                    // Swipes are ignored while a test is running.
                     if (panValueRunning < -500 && !testRunning)
                     {
                         specimenCounter = totalSpecNo;
+                        GetSpecimen();
                     }
                     else if (panValueRunning < -100 && !testRunning)
                     {
@@ -334,6 +334,7 @@ namespace AlviVik
                     if (panValueRunning > 500 && !testRunning)
                     {
                         specimenCounter = 1;
+                        GetSpecimen();
                         break;
                     }
                     else if (panValueRunning > 100 && !testRunning)
@@ -439,8 +440,9 @@ namespace AlviVik
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            // Stored values are SI. kN / 4.44822162 gives kip and mm / 25.4 gives
-                            // inches.
+                            // Stored values are SI. kN / 4.44822162 gives kip, mm / 25.4 gives
+                            // inches and m/s * 3.2808399 gives ft/s.
+                            pwaveLbl.Text = (currentSpecimen.PVelocity * 3.2808399).ToString();
                             pkLoadLbl.Text = (currentSpecimen.PkLoad / 4.44822162).ToString("F1");
                             loadRateLbl.Text = (currentSpecimen.AvgLoadRate / 4.44822162).ToString("F0");
                             dLbl.Text = (currentSpecimen.Diameter / 25.4).ToString("F3");
