@@ -3,8 +3,10 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.WindowsSpecific;
+using Xamarin.Forms.Xaml;
 using AlviVik.Helpers;
 
+[assembly: XamlCompilation(XamlCompilationOptions.Compile)]
 namespace AlviVik
 {
     /// <summary>

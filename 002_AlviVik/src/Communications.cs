@@ -1,6 +1,5 @@
 using Plugin.BluetoothLE;
 using System.Reactive.Linq;
-using Android.Telephony;
 
 namespace AlviVik
 {

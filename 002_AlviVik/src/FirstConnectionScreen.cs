@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 using System.Collections.ObjectModel;
 using Acr.UserDialogs;
 using AlviVik.Helpers;
-using AlviVik.Messages;
 using Plugin.BluetoothLE;
 using System.Text;
 
