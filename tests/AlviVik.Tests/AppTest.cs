@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using AlviVik.Launcher;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AlviVik.Tests
+{
+    /// <summary>Starts the app as the launcher does, on a fresh Personal folder (HOME), with the tester in range.</summary>
+    public abstract class AppTest : IDisposable
+    {
+        protected readonly Phone Phone = new Phone();
+
+        protected AppTest()
+        {
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("alvivik").FullName);
+        }
+
+        /// <summary>First-time setup as a user does it: Scan, tap the tester, wait for the factors and the Main screen.</summary>
+        protected void StartConnected()
+        {
+            Phone.Start();
+            Phone.Tap("ScanButton");
+            Phone.Tap("deviceListView", 0);
+            Phone.Wait(6);
+        }
+
+        public void Dispose() => Phone.Stop();
+    }
+}
