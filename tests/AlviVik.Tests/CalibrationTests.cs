@@ -1,0 +1,77 @@
+using AlviVik.Helpers;
+using Syncfusion.SfGauge.XForms;
+using Xunit;
+
+namespace AlviVik.Tests
+{
+    public class CalibrationTests : JobTest
+    {
+        string Header() => Phone.Ui(() => Phone.Find<SfCircularGauge>("circulargauge").Headers[0].Text);
+
+        [Fact]
+        public void CalibrationHubNeedsPasswordShowsImperialFactorsAndSetSendsMetric()
+        {
+            Settings.Units = true;
+            Connect();
+            Assert.Contains("prompt \"Enter Password\": Password [Ok] [Cancel]", Phone.Tap("CalibrationButton"));
+            Assert.Contains("alert \"Error\": Wrong Password [Ok]", Phone.Answer("guess"));
+            Phone.Answer("Ok");
+            OpenCalibration();
+            Assert.IsType<CalibrationHub>(Phone.Top);
+            Assert.Contains("factorTable: table: Load Polynomial Coefficients [kip] | Gap Polynomial Coefficients [in]", Phone.Show());
+            Assert.Equal("2.248", Text("loadLin"));  // 10 kN / 4.44822162
+            Assert.Equal("0.3937", Text("dispLin")); // 10 mm / 25.4
+
+            Phone.Type("loadConst", "1");
+            Phone.Tap("pmConstLoad");
+            Assert.Equal("-1.00", Text("loadConst"));
+            Phone.Type("dispConst", "0.5");
+            Assert.Contains("loading: Sending Factors...", Phone.Tap("SetProjButton"));
+            Assert.IsType<MainScreen>(Phone.Top);
+            var f = Phone.Tester.Factors;
+            Assert.Equal(-4.44822162, f["L0"], 6);
+            Assert.Equal(2.248 * 4.44822162, f["L1"], 6);
+            Assert.Equal(12.7, f["D0"], 6);
+            Assert.Equal(0.3937 * 25.4, f["D1"], 6);
+            Assert.Equal(12.7, Settings.dispConst, 6);
+
+            Phone.Device(false);
+            Assert.Contains("alert \"Error\": No LORVOFEN-2W detected, please check connection status and try again [Ok]", Phone.Tap("CalibrationButton"));
+        }
+
+        [Fact]
+        public void TwoStepLoadCalibrationSavesAndSendsLineThroughTwoPoints()
+        {
+            Connect();
+            OpenCalibration();
+            Phone.Tap("CalLoadButton");
+            Assert.Equal("Load [kN]", Header());
+            Assert.Contains("alert \"Error\": Measurement cannot be empty [Ok]", Phone.Tap("nextCal"));
+            Phone.Answer("Ok");
+
+            Phone.Sensor(load: 16384);
+            Assert.Equal("1.250", Text("currentVol"));
+            Phone.Type("calEntry", "5");
+            Phone.Tap("nextCal");
+            Assert.Equal(("Second Point", "Save"), (Text("pointToCal"), Text("nextCal")));
+            Phone.Tap("ResetButton");
+            Assert.Equal(("First Point", "Next"), (Text("pointToCal"), Text("nextCal")));
+
+            Phone.Type("calEntry", "10");
+            Phone.Tap("nextCal");
+            Phone.Sensor(load: 32768);
+            Phone.Type("calEntry", "30");
+            Assert.Contains("alert \"Calibration Complete\": The calibration factor is: 16.000 + -10.000, do you wish to save it? [Yes] [No]",
+                Phone.Tap("nextCal"));
+            Assert.Contains("loading: Sending Factors...", Phone.Answer("Yes"));
+            var f = Phone.Tester.Factors;
+            Assert.Equal(new[] { -10.0, 16, 0, 0 }, new[] { f["L0"], f["L1"], f["L2"], f["L3"] });
+            Assert.Equal((-10.0, 16.0), (Settings.loadConst, Settings.loadLin));
+
+            Phone.Swipe("circulargauge", -200);
+            Assert.Equal("Gap [mm]", Header());
+            Phone.Sensor(gap: 8192);
+            Assert.Equal("0.625", Text("currentVol"));
+        }
+    }
+}

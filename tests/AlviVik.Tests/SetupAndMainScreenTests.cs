@@ -1,0 +1,75 @@
+using AlviVik.Helpers;
+using Plugin.BluetoothLE;
+using Xunit;
+
+namespace AlviVik.Tests
+{
+    public class SetupAndMainScreenTests : JobTest
+    {
+        [Fact]
+        public void StartOpensFirstSetupWithoutSerialAndMainScreenWithOne()
+        {
+            Assert.Contains("page: First Time Setup (FirstConnectionScreen)", Phone.Start());
+            Settings.SerialNumber = "LORVOFEN-0001";
+            Assert.Contains("page: LORVOFEN (MainScreen)", Phone.Start());
+        }
+
+        [Fact]
+        public void FirstSetupListsTesterAndTapConnectsStoresSerialLoadsFactors()
+        {
+            Phone.Start();
+            Assert.Contains("loading: Scanning...", Phone.Tap("ScanButton"));
+            Assert.Contains("deviceListView: list\n  0: LORVOFEN-0001", Phone.Show());
+            var shown = Phone.Tap("deviceListView", 0);
+            Assert.Contains("page: LORVOFEN (MainScreen)", shown);
+            Assert.Contains("loading: Loading Factors...", shown);
+            Assert.Equal("LORVOFEN-0001", Settings.SerialNumber);
+            Assert.Equal(10, Settings.loadLin); // the tester's factor, not the app's 19.99
+            Phone.Wait(4); // the factor wait, the toast, 1.5 s, then the serial shows
+            Assert.Contains("toast: Connected to LORVOFEN-0001", Phone.Log);
+            Assert.Equal("LORVOFEN-0001", Text("dcSerial"));
+        }
+
+        [Fact]
+        public void FirstSetupHelpLinksSupportAndScanWarnsOrFindsNone()
+        {
+            Phone.Start();
+            Assert.Contains("alert \"Help\": A LORVOFEN device must be connected before proceeding", Phone.Tap("HelpButton"));
+            Assert.Contains("uri opened: http://www.evnotra.example/?s=support&p=contact", Phone.Answer("EVNOTRA Support"));
+
+            Phone.Bluetooth(false);
+            Assert.Contains("alert \"Warning\": Bluetooth adapter is not responding, please go to settings make sure it is online [Go To Settings] [Cancel]",
+                Phone.Tap("ScanButton"));
+            Phone.Answer("Cancel");
+
+            Phone.Bluetooth(true);
+            Phone.Device(false);
+            Assert.Contains("alert \"Error\": No LORVOFEN Devices found within range, please contact EVNOTRA if the problem persists [EVNOTRA Support] [Ok]",
+                Phone.Tap("ScanButton"));
+            Phone.Answer("Ok");
+            Assert.Equal("", Settings.SerialNumber);
+            Assert.IsType<FirstConnectionScreen>(Phone.Top);
+        }
+
+        [Fact]
+        public void MainScreenSerialTapDisconnectsAndScanSheetConnectsAndDisconnects()
+        {
+            Connect();
+            Phone.Wait(4);
+            Assert.Contains("alert \"LORVOFEN-0001\": Disconnect from device? [Ok] [Cancel]", Phone.Tap("dcSerial"));
+            Phone.Answer("Ok");
+            Assert.Equal("", Text("dcSerial"));
+
+            Phone.Tap("ScanButton");
+            Assert.Equal("Please Choose a LORVOFEN Device", Phone.Dialog.Title);
+            Assert.Equal(new[] { "LORVOFEN-0001", "Cancel" }, Phone.Dialog.Buttons);
+            Assert.Contains("loading: Connecting...", Phone.Answer("LORVOFEN-0001"));
+            Assert.Equal(ConnectionStatus.Connected, Phone.Tester.Status);
+
+            Phone.Tap("ScanButton");
+            Assert.Equal(new[] { "Disconnect", "LORVOFEN-0001", "Cancel" }, Phone.Dialog.Buttons);
+            Phone.Answer("Disconnect");
+            Assert.Equal(ConnectionStatus.Disconnected, Phone.Tester.Status);
+        }
+    }
+}
