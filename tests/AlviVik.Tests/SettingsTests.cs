@@ -53,7 +53,8 @@ namespace AlviVik.Tests
             Assert.Equal((true, 2.0), (Settings.ULTEnabled, Settings.ULTThresh));
             Assert.Equal(24.975, Phone.Tester.Factors["O1"]);
 
-            // Leaving by the tab: going straight back to Main races Main's Q/P against these lines (see the report).
+            // Left by the tab: going straight back to Main sends its Q and P at the same time as these lines, and the
+            // two can interleave at the tester (SendString does not queue them).
             Phone.Tab(0);
             var f = Phone.Tester.Factors;
             Assert.Equal(new[] { -11.5, 25.5, 7.25 }, new[] { f["O0"], f["O1"], f["O2"] });
