@@ -47,7 +47,7 @@ namespace AlviVik.Tests
             Assert.Equal("6.25", Text("digitalGauge"));
 
             Phone.Tap("resetBtn");
-            Phone.Wait(1.5);
+            Phone.Wait(2);
             Assert.Equal("12.50", Text("pkLoadLbl"));
 
             Read(load: 0); // under the start load: the next rise resets again

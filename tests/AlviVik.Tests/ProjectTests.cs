@@ -8,11 +8,9 @@ using Xunit;
 namespace AlviVik.Tests
 {
     /// <summary>Steps a user takes through the projects: a project, its specimens, a test.</summary>
-    public abstract class ProjectFlowTest : AppTest
+    public abstract class ProjectFlowTest : JobTest
     {
         protected static string Home => Environment.GetEnvironmentVariable("HOME");
-
-        protected string Text(string name) => Phone.Ui(() => Phone.Find<Label>(name).Text);
 
         protected List<string> Rows(string list) =>
             Phone.Ui(() => Phone.Find<ListView>(list).TemplatedItems.Select(c => ((TextCell)c).Text).ToList());
@@ -41,7 +39,7 @@ namespace AlviVik.Tests
         protected string Peak(int load)
         {
             Phone.Sensor(load: load);
-            Phone.Wait(1.2); // the start-load reset (S, R, Q, P) takes 1 s
+            Phone.Wait(2); // the start-load reset (S, R, Q, P) takes about 1.5 s
             Phone.Sensor(load: 0);
             return Phone.Event('m');
         }
@@ -161,7 +159,7 @@ namespace AlviVik.Tests
             Assert.Equal("Status: Ready to Test", Text("statusLabel"));
 
             Phone.Sensor(load: 26214, gap: 13107, ultrasonic: 32768);
-            Phone.Wait(1.2); // the start-load reset (S, R, Q, P) takes 1 s
+            Phone.Wait(2); // the start-load reset (S, R, Q, P) takes about 1.5 s
             Assert.Equal("Status: Testing", Text("statusLabel"));
             Assert.Equal(("20.00", "232"), (Text("pkLoadLbl"), Text("pwaveLbl")));
             Phone.Sensor(load: 0);

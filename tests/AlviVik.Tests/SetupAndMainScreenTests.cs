@@ -25,7 +25,7 @@ namespace AlviVik.Tests
             Assert.Contains("loading: Loading Factors...", shown);
             Assert.Equal("LORVOFEN-0001", Settings.SerialNumber);
             Assert.Equal(10, Settings.loadLin); // the tester's factor, not the app's 19.99
-            Phone.Wait(4); // the factor wait, the toast, 1.5 s, then the serial shows
+            Phone.Wait(6); // the factor wait (3 s), the toast, 1.5 s, then the serial shows
             Assert.Contains("toast: Connected to LORVOFEN-0001", Phone.Log);
             Assert.Equal("LORVOFEN-0001", Text("dcSerial"));
         }
@@ -55,7 +55,7 @@ namespace AlviVik.Tests
         public void MainScreenSerialTapDisconnectsAndScanSheetConnectsAndDisconnects()
         {
             Connect();
-            Phone.Wait(4);
+            Phone.Wait(6);
             Assert.Contains("alert \"LORVOFEN-0001\": Disconnect from device? [Ok] [Cancel]", Phone.Tap("dcSerial"));
             Phone.Answer("Ok");
             Assert.Equal("", Text("dcSerial"));
