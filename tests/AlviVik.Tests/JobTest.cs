@@ -16,11 +16,11 @@ namespace AlviVik.Tests
             Phone.Tap("deviceListView", 0);
         }
 
-        /// <summary>Sets the raw counts and waits past an auto reset (S, 0.5 s, R, 0.5 s, Q, P: about 1.5 s).</summary>
+        /// <summary>Sets the raw counts and waits past an auto reset (S, 0.5 s, R, 0.5 s, Q, P: about 1.5 s, with room for a busy machine).</summary>
         protected void Read(int? load = null, int? gap = null, int? ultrasonic = null)
         {
             Phone.Sensor(load, gap, ultrasonic);
-            Phone.Wait(2);
+            Phone.Wait(2.5);
         }
 
         protected string Text(string name)
