@@ -13,7 +13,6 @@ using AlviVik.Droid;
 using Android.Content;
 using Lorvofen;
 using Plugin.BluetoothLE;
-using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using Syncfusion.SfChart.XForms;
 using Syncfusion.SfGauge.XForms;
@@ -116,7 +115,7 @@ namespace AlviVik.Launcher
                 : new Dictionary<string, object>();
 
         /// <summary>The pages that take touches: the popup on top, else the page on top and its containers.</summary>
-        IEnumerable<Page> Screen => Top is PopupPage ? new[] { Top } : Platform.Chain;
+        IEnumerable<Page> Screen => Platform.Chain;
 
         /// <summary>The element named NAME (x:Name) on the pages on screen, innermost page first (on the UI thread).</summary>
         object Find(string name)
