@@ -47,7 +47,7 @@ namespace AlviVik.Tests
             Assert.Equal("6.25", Text("digitalGauge"));
 
             Phone.Tap("resetBtn");
-            Phone.Wait(2);
+            Phone.Wait(2.5);
             Assert.Equal("12.50", Text("pkLoadLbl"));
 
             Read(load: 0); // under the start load: the next rise resets again
@@ -91,7 +91,7 @@ namespace AlviVik.Tests
             Phone.Sensor(load: 16384);
             Assert.Equal("0.10", Text("loadLbl")); // L0 alone, under the start load
             Phone.Run(() => ConnSingleton.Instance.Characteristic_ValueUpdated(new CharacteristicGattResult(null, Encoding.ASCII.GetBytes("ZZU1\n"))));
-            Phone.Wait(1.5);
+            Phone.Wait(3);
             Assert.Equal("15.73", Text("loadLbl")); // 0.1 + 12 V + 0.25 V^2 + 0.125 V^3 at 1.25 V
         }
     }

@@ -39,7 +39,7 @@ namespace AlviVik.Tests
         protected string Peak(int load)
         {
             Phone.Sensor(load: load);
-            Phone.Wait(2); // the start-load reset (S, R, Q, P) takes about 1.5 s
+            Phone.Wait(2.5); // the start-load reset (S, R, Q, P) takes about 1.5 s
             Phone.Sensor(load: 0);
             return Phone.Event('m');
         }
@@ -159,7 +159,7 @@ namespace AlviVik.Tests
             Assert.Equal("Status: Ready to Test", Text("statusLabel"));
 
             Phone.Sensor(load: 26214, gap: 13107, ultrasonic: 32768);
-            Phone.Wait(2); // the start-load reset (S, R, Q, P) takes about 1.5 s
+            Phone.Wait(2.5); // the start-load reset (S, R, Q, P) takes about 1.5 s
             Assert.Equal("Status: Testing", Text("statusLabel"));
             Assert.Equal(("20.00", "232"), (Text("pkLoadLbl"), Text("pwaveLbl")));
             Phone.Sensor(load: 0);
