@@ -56,9 +56,6 @@ namespace Xamarin.Forms.Platform.Android
         /// <summary>The title of the loading dialog on screen, or null.</summary>
         public string Loading { get; private set; }
 
-        /// <summary>The intents the app started (opened URIs, e-mail).</summary>
-        public List<Intent> Intents { get; } = new List<Intent>();
-
         public void Report(string line)
         {
             if (MainThread.Stale)
@@ -100,7 +97,6 @@ namespace Xamarin.Forms.Platform.Android
 
         internal void Started(Intent intent)
         {
-            lock (log) Intents.Add(intent);
             if (intent.Action == Intent.ActionSend)
                 Report($"e-mail: to {string.Join(", ", (string[])intent.Extras[Intent.ExtraEmail])}; subject \"{intent.Extras[Intent.ExtraSubject]}\"; " +
                     $"body \"{intent.Extras[Intent.ExtraText]}\"; attachment {intent.Extras[Intent.ExtraStream]}");

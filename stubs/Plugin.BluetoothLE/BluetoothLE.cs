@@ -90,9 +90,9 @@ namespace Plugin.BluetoothLE
             }
         }
 
-        public event EventHandler SettingsOpened;
+        // The phone's Bluetooth settings are not part of this stand-in: opening them does nothing.
         public bool CanOpenSettings() => true;
-        public void OpenSettings() => SettingsOpened?.Invoke(this, EventArgs.Empty);
+        public void OpenSettings() { }
 
         public IObservable<IScanResult> Scan(ScanConfig config) =>
             DevicesInRange.Where(d => status == AdapterStatus.PoweredOn && d is IAdvertiser a && a.PoweredOn

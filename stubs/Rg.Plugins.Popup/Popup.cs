@@ -1,7 +1,6 @@
 // Stand-in for the Rg.Plugins.Popup package (not served here): a popup page is a page shown above the
-// navigation stack. Pushing and popping it here keeps the stack and tells the host (the Android
-// stand-in), which makes it appear and disappear; its Navigation reaches the app's navigation.
-using System;
+// navigation stack. Pushing and popping it here keeps the stack, which the host (the Android stand-in)
+// shows; its Navigation reaches the app's navigation.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
@@ -12,14 +11,8 @@ namespace Rg.Plugins.Popup.Pages
 {
     public class PopupPage : ContentPage
     {
-        /// <summary>A tap on the background closes the popup unless this returns false.</summary>
+        /// <summary>Whether a tap on the background closes the popup; the app's popups override it (no background is tapped here).</summary>
         protected virtual bool OnBackgroundClicked() => true;
-
-        public async Task SendBackgroundClicked()
-        {
-            if (OnBackgroundClicked())
-                await PopupNavigation.PopAsync();
-        }
     }
 }
 
@@ -30,25 +23,18 @@ namespace Rg.Plugins.Popup.Services
         static readonly List<PopupPage> stack = new List<PopupPage>();
         public static IReadOnlyList<PopupPage> PopupStack => stack;
 
-        /// <summary>Raised after a popup is put on top (Pushed) or taken off (Popped), for the host.</summary>
-        public static event EventHandler<PopupPage> Pushed, Popped;
-
         public static Task PushAsync(PopupPage page)
         {
             // Parented to the app's root page, so the popup's Navigation pushes onto the app's stack.
             page.Parent = Application.Current?.MainPage;
             stack.Add(page);
-            Pushed?.Invoke(null, page);
             return Task.CompletedTask;
         }
 
         public static Task PopAsync()
         {
-            if (stack.Count == 0)
-                return Task.CompletedTask;
-            var page = stack[stack.Count - 1];
-            stack.RemoveAt(stack.Count - 1);
-            Popped?.Invoke(null, page);
+            if (stack.Count > 0)
+                stack.RemoveAt(stack.Count - 1);
             return Task.CompletedTask;
         }
 
