@@ -17,15 +17,6 @@ namespace AlviVik.Tests
             Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("alvivik").FullName);
         }
 
-        /// <summary>First-time setup as a user does it: Scan, tap the tester, wait for the factors and the Main screen.</summary>
-        protected void StartConnected()
-        {
-            Phone.Start();
-            Phone.Tap("ScanButton");
-            Phone.Tap("deviceListView", 0);
-            Phone.Wait(6);
-        }
-
         public void Dispose() => Phone.Stop();
     }
 }

@@ -16,6 +16,13 @@ namespace AlviVik.Tests
             Phone.Tap("deviceListView", 0);
         }
 
+        /// <summary>First-time setup as a user does it, then the wait for the factors and the Main screen.</summary>
+        protected void StartConnected()
+        {
+            Connect();
+            Phone.Wait(6);
+        }
+
         /// <summary>Sets the raw counts and waits past an auto reset (S, 0.5 s, R, 0.5 s, Q, P: about 1.5 s, with room for a busy machine).</summary>
         protected void Read(int? load = null, int? gap = null, int? ultrasonic = null)
         {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace AlviVik.Tests
 {
-    public class PopupTests : AppTest
+    public class PopupTests : JobTest
     {
         string Picture() => Phone.Ui(() => ((FileImageSource)Phone.Find<Image>("crossImage").Source).File);
 

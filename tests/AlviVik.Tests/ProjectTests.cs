@@ -38,8 +38,7 @@ namespace AlviVik.Tests
         /// <summary>Loads the specimen to LOAD counts, unloads it, and the tester reports the peak.</summary>
         protected string Peak(int load)
         {
-            Phone.Sensor(load: load);
-            Phone.Wait(2.5); // the start-load reset (S, R, Q, P) takes about 1.5 s
+            Read(load: load);
             Phone.Sensor(load: 0);
             return Phone.Event('m');
         }
@@ -158,8 +157,7 @@ namespace AlviVik.Tests
             Specimen("Diametral", "50", "50");
             Assert.Equal("Status: Ready to Test", Text("statusLabel"));
 
-            Phone.Sensor(load: 26214, gap: 13107, ultrasonic: 32768);
-            Phone.Wait(2.5); // the start-load reset (S, R, Q, P) takes about 1.5 s
+            Read(load: 26214, gap: 13107, ultrasonic: 32768);
             Assert.Equal("Status: Testing", Text("statusLabel"));
             Assert.Equal(("20.00", "232"), (Text("pkLoadLbl"), Text("pwaveLbl")));
             Phone.Sensor(load: 0);

@@ -54,8 +54,7 @@ namespace AlviVik.Tests
         [Fact]
         public void MainScreenSerialTapDisconnectsAndScanSheetConnectsAndDisconnects()
         {
-            Connect();
-            Phone.Wait(6);
+            StartConnected();
             Assert.Contains("alert \"LORVOFEN-0001\": Disconnect from device? [Ok] [Cancel]", Phone.Tap("dcSerial"));
             Phone.Answer("Ok");
             Assert.Equal("", Text("dcSerial"));
