@@ -109,7 +109,10 @@ namespace AlviVik
                 AddShadow(diamEntry);
             }
 
-            singleton.lastPage = "measurements";
+            // "new project" is kept until the page is left, so OnDisappearing can tell a new
+            // project that gets no specimen.
+            if (singleton.lastPage != "new project")
+                singleton.lastPage = "measurements";
 
         }
 

@@ -150,6 +150,7 @@ namespace Xamarin.Forms.Platform.Android
         public static Platform Current { get; internal set; }
 
         List<Page> shown = new List<Page>();
+        List<Page> popups = new List<Page>();
         bool syncing;
 
         internal Platform(Application application) { Application = application; }
@@ -157,23 +158,20 @@ namespace Xamarin.Forms.Platform.Android
         public Application Application { get; }
         public Size Size { get; private set; } = new Size(360, 640);
 
-        /// <summary>The pages on screen, outermost first (see Visible).</summary>
-        public IReadOnlyList<Page> Chain => shown;
-        public Page Top => shown.LastOrDefault();
+        /// <summary>The pages that take touches, outermost first: the popup on top, else the pages shown.</summary>
+        public IReadOnlyList<Page> Chain => popups.Count > 0 ? popups.GetRange(popups.Count - 1, 1) : shown;
+        public Page Top => Chain.LastOrDefault();
 
-        /// <summary>The page shown: the popup on top, else MainPage and the current page of each container. Pages under a popup have left the screen.</summary>
+        /// <summary>The pages shown: MainPage and the current page of each container. A popup is drawn above them; they keep running.</summary>
         List<Page> Visible()
         {
             var chain = new List<Page>();
-            if (PopupNavigation.PopupStack.Count > 0)
-                chain.Add(PopupNavigation.PopupStack.Last());
-            else
-                for (var page = Application.MainPage; page != null; page = (page as IPageContainer<Page>)?.CurrentPage)
-                    chain.Add(page);
+            for (var page = Application.MainPage; page != null; page = (page as IPageContainer<Page>)?.CurrentPage)
+                chain.Add(page);
             return chain;
         }
 
-        /// <summary>Run after each piece of UI work: as Android does, the page leaving gets OnDisappearing, then the page shown OnAppearing.</summary>
+        /// <summary>Run after each piece of UI work: as Android does, the page leaving gets OnDisappearing, then the page shown OnAppearing; a popup pushed or popped gets its own.</summary>
         internal void Sync()
         {
             if (syncing)
@@ -181,26 +179,45 @@ namespace Xamarin.Forms.Platform.Android
             syncing = true;
             try
             {
-                for (List<Page> now; !(now = Visible()).SequenceEqual(shown);)
+                for (List<Page> now; !(now = Visible()).SequenceEqual(shown) || !popups.SequenceEqual(PopupNavigation.PopupStack);)
                 {
                     var old = shown;
+                    var oldPopups = popups;
+                    var top = Top;
                     shown = now;
+                    popups = PopupNavigation.PopupStack.ToList<Page>();
                     int k = 0;
                     while (k < old.Count && k < now.Count && old[k] == now[k])
                         k++;
-                    if (Top != null && Top != old.LastOrDefault())
+                    if (Top != null && Top != top)
                         Presenter.Current.Report($"page: {Top.Title} ({Top.GetType().Name})");
+                    foreach (var popup in oldPopups.Except(popups).Reverse())
+                        popup.SendDisappearing();
                     for (int i = old.Count - 1; i >= k; i--)
                         old[i].SendDisappearing();
-                    foreach (var page in now)
+                    foreach (var page in now.Concat(popups))
                         page.IsPlatformEnabled = true;
+                    foreach (var nav in now.OfType<NavigationPage>())
+                    {
+                        nav.PopRequested -= OnPopRequested;
+                        nav.PopRequested += OnPopRequested;
+                    }
                     for (int i = k; i < now.Count; i++)
                         now[i].SendAppearing();
+                    foreach (var popup in popups.Except(oldPopups))
+                        popup.SendAppearing();
                 }
-                foreach (var page in shown)
+                foreach (var page in shown.Concat(popups))
                     page.Layout(new Rectangle(Point.Zero, Size));
             }
             finally { syncing = false; }
+        }
+
+        /// <summary>As Android's navigation renderer does: the page popped gets OnDisappearing on the request, while it is still on the stack.</summary>
+        void OnPopRequested(object sender, NavigationRequestedEventArgs e)
+        {
+            if (shown.Contains(e.Page))
+                e.Page.SendDisappearing();
         }
 
         /// <summary>Turns the phone between portrait and landscape.</summary>

@@ -32,6 +32,21 @@ namespace AlviVik.Tests
         }
 
         [Fact]
+        public void ThePageBelowTheCrossheadPopupKeepsFollowingTheTester()
+        {
+            Connect();
+            OpenCalibration();
+            Phone.Tap("CalDispButton");
+            Phone.Tap("crossheadButton");
+            Phone.Tap("crossImage");
+            Phone.Tap("doneButton");
+            Phone.Sensor(gap: 8192);
+            Assert.Equal("0.625", Text("currentVol"));
+            Phone.Sensor(gap: 16384);
+            Assert.Equal("1.250", Text("currentVol"));
+        }
+
+        [Fact]
         public void LoginPromptOpensCalibrationOnlyWithThePassword()
         {
             Phone.Start();

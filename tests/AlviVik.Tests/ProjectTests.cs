@@ -85,6 +85,18 @@ namespace AlviVik.Tests
         }
 
         [Fact]
+        public void ANewProjectLeftFromMeasurementsWithoutASpecimenIsRemoved()
+        {
+            StartConnected();
+            NewProject("Quarry");
+            Phone.Back();
+            Phone.Tab(1);
+            Assert.Empty(Rows("projectView"));
+            Phone.Tab(0);
+            Assert.Contains("page: Measurements (MeasurementsPage)", Phone.Tap("doneButton"));
+        }
+
+        [Fact]
         public void MeasurementsReadsTheGapPerDimensionAndSetSavesTheSpecimenInMm()
         {
             StartConnected();
@@ -108,6 +120,9 @@ namespace AlviVik.Tests
             Phone.Tap("readDiamBut");
             Assert.Equal(("", "Read", true), Phone.Ui(() => (Phone.Find<Entry>("diamEntry").Text, Phone.Find<Button>("readDiamBut").Text, Phone.Find<Entry>("diamEntry").IsEnabled)));
             Phone.Tap("readDiamBut");
+            Phone.Tap("crossheadButton");
+            Phone.Tap("doneButton");
+            Assert.Equal("0.394", Text("diamEntry")); // the page below the popup keeps its state
             Phone.Sensor(gap: 26214);
             Phone.Tap("readW1But");
             Assert.Contains("alert \"Error\": Dimensions cannot be equal to zero; please check that the measurements are correct [Ok]", Phone.Tap("setButton"));
