@@ -208,9 +208,6 @@ namespace AlviVik
             // Calculate cal slope and intercept
             forCon = (secondPointU - firstPointU) / (secondPointV - firstPointV);
             forInt = firstPointU - forCon * firstPointV;
-            // CrossheadPosition is scaled by 25.4, the inch-to-mm factor. Example: intercept 30
-            // with position 1 gives 30 - 25.4 = 4.6.
-            forGap = forInt - Settings.CrossheadPosition * 25.4;
 
             // toKN setting
             switch (sensorToCal)
@@ -228,6 +225,18 @@ namespace AlviVik
                     break;
             }
 
+            // Points entered in kip or inches give the line in those units; the settings and the
+            // device hold it in kN or mm.
+            if (Settings.Units)
+            {
+                forCon *= toKN;
+                forInt *= toKN;
+            }
+
+            // CrossheadPosition is scaled by 25.4, the inch-to-mm factor. Example: intercept 30
+            // with position 1 gives 30 - 25.4 = 4.6.
+            forGap = forInt - Settings.CrossheadPosition * 25.4;
+
             if (Settings.Units == false) // metric
             {
                 saveForCon = forCon;
@@ -236,8 +245,7 @@ namespace AlviVik
             }
             else
             {
-                // The division only affects the numbers shown in the dialog. Settings and the
-                // device always get the undivided forCon, forInt and forGap.
+                // The division shows the metric line in the units the points were entered in.
                 saveForCon = forCon / toKN;
                 saveForInt = forInt / toKN;
                 saveForGap = forGap / toKN;

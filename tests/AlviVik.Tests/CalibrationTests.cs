@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using AlviVik.Helpers;
 using Syncfusion.SfGauge.XForms;
 using Xunit;
@@ -72,6 +74,25 @@ namespace AlviVik.Tests
             Assert.Equal("Gap [mm]", Header());
             Phone.Sensor(gap: 8192);
             Assert.Equal("0.625", Text("currentVol"));
+        }
+
+        [Fact]
+        public void TwoStepGapCalibrationInInchesStoresAndSendsTheLineInMm()
+        {
+            Settings.Units = true;
+            Settings.CrossheadPosition = 1;
+            Connect();
+            OpenCalibration();
+            Phone.Tap("CalDispButton");
+            Phone.Sensor(gap: 16384);
+            Phone.Type("calEntry", "1.375");
+            Phone.Tap("nextCal");
+            Phone.Sensor(gap: 32768);
+            Phone.Type("calEntry", "2");
+            Assert.Contains("The calibration factor is: 0.500 + -0.250 at the bottom crosshead position", Phone.Tap("nextCal"));
+            Phone.Answer("Yes");
+            var f = Phone.Tester.Factors;
+            Assert.Equal(new[] { -6.35, 12.7, -6.35, 12.7 }, new[] { f["D0"], f["D1"], Settings.dispConst, Settings.dispLin }.Select(v => Math.Round(v, 6)));
         }
     }
 }
