@@ -1,8 +1,10 @@
-// Stand-in for the LORVOFEN point-load tester: the BLE device with its MLDP serial characteristic.
+// Stand-in for the LORVOFEN point-load tester: the BLE device with its MLDP serial characteristic. Its factors
+// live in its own memory, a file named after it in HOME that the app never reads.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
@@ -23,6 +25,7 @@ namespace Lorvofen
         readonly Subject<CharacteristicGattResult> notes = new Subject<CharacteristicGattResult>();
         readonly Characteristic chara;
         readonly Stopwatch clock = Stopwatch.StartNew();
+        readonly string memory;
         Timer stream;
         StringBuilder line;
         bool poweredOn = true;
@@ -31,6 +34,10 @@ namespace Lorvofen
         {
             Name = name;
             chara = new Characteristic(this);
+            memory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), name + ".factors");
+            if (File.Exists(memory))
+                foreach (var f in File.ReadAllLines(memory))
+                    Store(f);
         }
 
         public string Name { get; }
@@ -38,7 +45,8 @@ namespace Lorvofen
         public int Load { get; set; }
         public int Gap { get; set; }
         public int Ultrasonic { get; set; }
-        public IEnumerable<Guid> AdvertisedServices => new[] { Service };
+        // A BLE peripheral with one link stops advertising.
+        public IEnumerable<Guid> AdvertisedServices => Status == ConnectionStatus.Connected ? new Guid[0] : new[] { Service };
 
         public Dictionary<string, double> Factors { get; } = new Dictionary<string, double>
         {
@@ -136,9 +144,9 @@ namespace Lorvofen
                             line.Append(c);
                             continue;
                         }
-                        var s = line.ToString().Trim();
+                        Store(line.ToString().Trim());
                         line = null;
-                        Factors[s.Substring(0, 2)] = double.Parse(s.Substring(2), CultureInfo.InvariantCulture);
+                        File.WriteAllLines(memory, Factors.Select(f => f.Key + f.Value.ToString("R", CultureInfo.InvariantCulture)));
                     }
                     else if (c == 'S') Streaming(stream == null);
                     else if (c == 'R') clock.Restart();
@@ -153,6 +161,9 @@ namespace Lorvofen
                 }
             }
         }
+
+        /// <summary>Stores a factor line, its id and its value: "L112.5".</summary>
+        void Store(string s) => Factors[s.Substring(0, 2)] = double.Parse(s.Substring(2), CultureInfo.InvariantCulture);
 
         class Characteristic : IGattCharacteristic
         {

@@ -52,7 +52,7 @@ namespace AlviVik.Tests
         }
 
         [Fact]
-        public void MainScreenSerialTapDisconnectsAndScanSheetConnectsAndDisconnects()
+        public void MainScreenSerialTapDisconnectsAndScanSheetConnectsAndOffersOnlyDisconnectWhenConnected()
         {
             StartConnected();
             Assert.Contains("alert \"LORVOFEN-0001\": Disconnect from device? [Ok] [Cancel]", Phone.Tap("dcSerial"));
@@ -65,10 +65,26 @@ namespace AlviVik.Tests
             Assert.Contains("loading: Connecting...", Phone.Answer("LORVOFEN-0001"));
             Assert.Equal(ConnectionStatus.Connected, Phone.Tester.Status);
 
-            Phone.Tap("ScanButton");
-            Assert.Equal(new[] { "Disconnect", "LORVOFEN-0001", "Cancel" }, Phone.Dialog.Buttons);
+            Phone.Tap("ScanButton"); // a connected tester does not advertise
+            Assert.Equal("action sheet \"Please Choose a LORVOFEN Device\" [Disconnect] [Cancel]", Phone.Dialog.ToString());
             Phone.Answer("Disconnect");
             Assert.Equal(ConnectionStatus.Disconnected, Phone.Tester.Status);
+        }
+
+        [Fact]
+        public void TheTesterKeepsItsFactorsWhenTheAppStartsAgain()
+        {
+            StartConnected();
+            Read(load: 16384);
+            Phone.Tap("ZeroButton");
+            Phone.Answer("Ok");
+
+            Phone.Start();
+            Phone.Tap("ScanButton");
+            Phone.Answer("LORVOFEN-0001");
+            Phone.Wait(6); // the factors read back from the tester
+            Read(load: 16384);
+            Assert.Equal("0.00", Text("loadLbl"));
         }
     }
 }
