@@ -146,7 +146,7 @@ namespace Lorvofen
                         }
                         Store(line.ToString().Trim());
                         line = null;
-                        File.WriteAllLines(memory, Factors.Select(f => f.Key + f.Value.ToString("R", CultureInfo.InvariantCulture)));
+                        File.WriteAllLines(memory, Factors.Select(f => f.Key + f.Value.ToString(CultureInfo.InvariantCulture)));
                     }
                     else if (c == 'S') Streaming(stream == null);
                     else if (c == 'R') clock.Restart();
