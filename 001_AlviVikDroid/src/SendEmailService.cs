@@ -32,8 +32,9 @@ namespace AlviVik.Droid
             intent.PutExtra(Android.Content.Intent.ExtraStream, uri);
             // This type limits the chooser to e-mail apps.
             intent.SetType("message/rfc822");
-            // Lets the receiving app read the provider URI.
-            intent.SetFlags(ActivityFlags.GrantReadUriPermission);
+            // Lets the receiving app read the provider URI. The activity is started from the
+            // application context, which Android allows only in a new task.
+            intent.SetFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask);
             Application.Context.StartActivity(intent);
         }
     }

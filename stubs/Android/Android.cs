@@ -42,7 +42,7 @@ namespace Android.App
 namespace Android.Content
 {
     [Flags]
-    public enum ActivityFlags { GrantReadUriPermission = 1 }
+    public enum ActivityFlags { GrantReadUriPermission = 1, NewTask = 0x10000000 }
 
     public class Context
     {
@@ -52,7 +52,13 @@ namespace Android.Content
         public Context ApplicationContext => Application.Context;
         public Java.IO.File FilesDir => new Java.IO.File(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify));
         public AssetManager Assets => new AssetManager();
-        public void StartActivity(Intent intent) => Presenter.Current.Started(intent);
+        /// <summary>As Android does, an activity started from a context that is not an activity needs a new task.</summary>
+        public void StartActivity(Intent intent)
+        {
+            if (!(this is Activity) && !intent.Flags.HasFlag(ActivityFlags.NewTask))
+                throw new Android.Util.AndroidRuntimeException("Calling startActivity() from outside of an Activity context requires the FLAG_ACTIVITY_NEW_TASK flag.");
+            Presenter.Current.Started(intent);
+        }
     }
 
     public class Intent
@@ -154,6 +160,14 @@ namespace Android.Support.V4.Content
                 throw new ArgumentException("Failed to find configured root that contains " + file.AbsolutePath);
             return Android.Net.Uri.Parse("content://" + authority + "/files" + file.AbsolutePath.Substring(root.Length));
         }
+    }
+}
+
+namespace Android.Util
+{
+    public class AndroidRuntimeException : Exception
+    {
+        public AndroidRuntimeException(string message) : base(message) { }
     }
 }
 

@@ -272,7 +272,7 @@ namespace Xamarin.Forms.Platform.Android
         public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
 
         /// <summary>As on Android: a view intent for the URI.</summary>
-        public void OpenUriAction(Uri uri) => global::Android.App.Application.Context.StartActivity(new Intent(Intent.ActionView, global::Android.Net.Uri.Parse(uri.ToString())));
+        public void OpenUriAction(Uri uri) => global::Android.App.Application.Context.StartActivity(new Intent(Intent.ActionView, global::Android.Net.Uri.Parse(uri.ToString())).SetFlags(ActivityFlags.NewTask));
 
         public void StartTimer(TimeSpan interval, Func<bool> callback) => MainThread.Current.StartTimer(interval, callback);
         public void QuitApplication() => Presenter.Current.Report("app quit");
