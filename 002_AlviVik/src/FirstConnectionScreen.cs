@@ -150,16 +150,27 @@ namespace AlviVik
                     //in case of errors
                     singleton.statusSub = dev.WhenStatusChanged().Subscribe(singleton.DeviceStatusChanged);
 
-                    // The write below only runs once the connection has completed.
-                    await dev.ConnectWait();
-                    //S will start on the device. This cannot be changed.
-                    byte[] payload = Encoding.UTF8.GetBytes("S");
+                    try
+                    {
+                        // The write below only runs once the connection has completed.
+                        await dev.ConnectWait();
+                        //S will start on the device. This cannot be changed.
+                        byte[] payload = Encoding.UTF8.GetBytes("S");
 
-                    //send over MLDP service the payload of encoded 'S'
-                    await dev.WriteCharacteristic(singleton.mldp_service_guid, singleton.mldp_char_guid, payload);
+                        //send over MLDP service the payload of encoded 'S'
+                        await dev.WriteCharacteristic(singleton.mldp_service_guid, singleton.mldp_char_guid, payload);
 
-                    //go to the main screen to start
-                    Application.Current.MainPage = new NavigationPage(new MainScreen(false, null));
+                        //go to the main screen to start
+                        Application.Current.MainPage = new NavigationPage(new MainScreen(false, null));
+                    }
+                    catch (Exception)
+                    {
+                        // A failed connection or write leaves this screen as it was: the status
+                        // subscription is released, so a second tap does not add another.
+                        singleton.statusSub.Dispose();
+                        UserDialogs.Instance.HideLoading();
+                        await DisplayAlert("Error", "Could not connect to " + dev.Name + ", please make sure it is turned on and in range", "Ok");
+                    }
                 }
             }
             //clear ListView to prevent double clicks

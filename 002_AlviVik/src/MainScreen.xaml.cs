@@ -204,12 +204,23 @@ namespace AlviVik
                                     singleton.setToNotify = false;
                                     singleton.statusSub = d.WhenStatusChanged().Subscribe(singleton.DeviceStatusChanged); //creates a subscription for if the devices status changes (on/off)
 
-                                    await d.ConnectWait();
+                                    try
+                                    {
+                                        await d.ConnectWait();
 
-                                    // After connecting, "S" is sent on the MLDP characteristic.
-                                    // Clear sends the same "S" before "R".
-                                    byte[] enableBytes = System.Text.Encoding.UTF8.GetBytes("S");
-                                    await d.WriteCharacteristic(singleton.mldp_service_guid, singleton.mldp_char_guid, enableBytes); //writes character value to connected device
+                                        // After connecting, "S" is sent on the MLDP characteristic.
+                                        // Clear sends the same "S" before "R".
+                                        byte[] enableBytes = System.Text.Encoding.UTF8.GetBytes("S");
+                                        await d.WriteCharacteristic(singleton.mldp_service_guid, singleton.mldp_char_guid, enableBytes); //writes character value to connected device
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // A failed connection or write releases its status
+                                        // subscription and tells the user.
+                                        singleton.statusSub.Dispose();
+                                        UserDialogs.Instance.HideLoading();
+                                        await DisplayAlert("Error", "Could not connect to " + d.Name + ", please make sure it is turned on and in range", "Ok");
+                                    }
                                 }
                             }
                         });

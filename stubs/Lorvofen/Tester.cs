@@ -70,8 +70,9 @@ namespace Lorvofen
 
         public Task ConnectWait()
         {
+            // A link to a tester that is powered off or out of range cannot be made: the attempt fails.
             if (!poweredOn)
-                return new TaskCompletionSource<bool>().Task;
+                return Task.FromException(new TimeoutException("Could not connect to " + Name));
             SetStatus(ConnectionStatus.Connecting);
             SetStatus(ConnectionStatus.Connected);
             return Task.CompletedTask;

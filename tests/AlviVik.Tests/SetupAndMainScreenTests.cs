@@ -47,6 +47,14 @@ namespace AlviVik.Tests
             Assert.Contains("alert \"Error\": No LORVOFEN Devices found within range, please contact EVNOTRA if the problem persists [EVNOTRA Support] [Ok]",
                 Phone.Tap("ScanButton"));
             Phone.Answer("Ok");
+
+            Phone.Device(true);
+            Phone.Tap("ScanButton");
+            Phone.Device(false); // gone before the tap
+            Assert.Contains("alert \"Error\": Could not connect to LORVOFEN-0001, please make sure it is turned on and in range [Ok]",
+                Phone.Tap("deviceListView", 0));
+            Assert.Null(Phone.Presenter.Loading);
+            Phone.Answer();
             Assert.Equal("", Settings.SerialNumber);
             Assert.IsType<FirstConnectionScreen>(Phone.Top);
         }
@@ -62,6 +70,12 @@ namespace AlviVik.Tests
             Phone.Tap("ScanButton");
             Assert.Equal("Please Choose a LORVOFEN Device", Phone.Dialog.Title);
             Assert.Equal(new[] { "LORVOFEN-0001", "Cancel" }, Phone.Dialog.Buttons);
+            Phone.Device(false); // gone before the choice
+            Assert.Contains("alert \"Error\": Could not connect to LORVOFEN-0001", Phone.Answer("LORVOFEN-0001"));
+            Assert.Null(Phone.Presenter.Loading);
+            Phone.Answer();
+            Phone.Device(true);
+            Phone.Tap("ScanButton");
             Assert.Contains("loading: Connecting...", Phone.Answer("LORVOFEN-0001"));
             Assert.Equal(ConnectionStatus.Connected, Phone.Tester.Status);
 
