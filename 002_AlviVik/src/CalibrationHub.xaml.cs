@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Xamarin.Forms;
@@ -237,30 +238,30 @@ namespace AlviVik
             // Each coefficient goes out as "T " followed by a tagged line: L0 to L3 for load, D0
             // to D3 for gap, index 0 to 3 from constant to cubic.
             await singleton.SendString("T ");
-            // Values are appended with default double formatting under the current culture, in
-            // metric whatever unit is on screen.
-            await singleton.SendString("L0" + Settings.loadConst + "\n");
+            // Values are sent in metric whatever unit is on screen, with a decimal point whatever
+            // the phone's culture.
+            await singleton.SendString("L0" + Settings.loadConst.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("L1" + Settings.loadLin + "\n");
+            await singleton.SendString("L1" + Settings.loadLin.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("L2" + Settings.loadQuad + "\n");
+            await singleton.SendString("L2" + Settings.loadQuad.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("L3" + Settings.loadCubic + "\n");
+            await singleton.SendString("L3" + Settings.loadCubic.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("D0" + Settings.dispConst + "\n");
+            await singleton.SendString("D0" + Settings.dispConst.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("D1" + Settings.dispLin + "\n");
+            await singleton.SendString("D1" + Settings.dispLin.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("D2" + Settings.dispQuad + "\n");
+            await singleton.SendString("D2" + Settings.dispQuad.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("D3" + Settings.dispCubic + "\n");
+            await singleton.SendString("D3" + Settings.dispCubic.ToString(CultureInfo.InvariantCulture) + "\n");
 
             return true;
         }

@@ -7,6 +7,7 @@ using Acr.UserDialogs;
 using AlviVik.Helpers;
 using Plugin.BluetoothLE;
 using System.Text;
+using System.Globalization;
 
 namespace AlviVik
 {
@@ -199,7 +200,7 @@ namespace AlviVik
             await singleton.SendString("T ");
             await singleton.SendString("S5" + 0 + "\n");
             await singleton.SendString("T ");
-            await singleton.SendString("S6" + 0.2 + "\n");
+            await singleton.SendString("S6" + 0.2.ToString(CultureInfo.InvariantCulture) + "\n");
         }
     }
 

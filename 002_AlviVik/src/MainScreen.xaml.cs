@@ -391,9 +391,9 @@ namespace AlviVik
                         // at 0 and the constant unchanged.
                         Settings.loadConst = Settings.loadConst - temp;
                         await singleton.SendString("T ");
-                        // The constant is concatenated with the current culture, so a comma
-                        // decimal separator is sent as a comma.
-                        await singleton.SendString("L0" + Settings.loadConst + "\n");
+                        // The device reads numbers with a decimal point, whatever the phone's
+                        // culture.
+                        await singleton.SendString("L0" + Settings.loadConst.ToString(CultureInfo.InvariantCulture) + "\n");
 
                     }
                     else
@@ -401,7 +401,7 @@ namespace AlviVik
                         double.TryParse(mmValS, out temp);
                         Settings.dispConst = Settings.dispConst - temp;
                         await singleton.SendString("T ");
-                        await singleton.SendString("D0" + Settings.dispConst + "\n");
+                        await singleton.SendString("D0" + Settings.dispConst.ToString(CultureInfo.InvariantCulture) + "\n");
                     }
                 }
             }
@@ -542,7 +542,7 @@ namespace AlviVik
 
             //0.20 in
             await singleton.SendString("T ");
-            await singleton.SendString("S6" + 0.20 + "\n");
+            await singleton.SendString("S6" + 0.20.ToString(CultureInfo.InvariantCulture) + "\n");
         }
 
         //used to toggle visibility of views when changing orientation
@@ -956,8 +956,9 @@ namespace AlviVik
             }
 
             double temp;
-            // If the value doesn't parse, temp is 0 and that 0 is stored in the matched factor.
-            double.TryParse(val, out temp);
+            // If the value doesn't parse, temp is 0 and that 0 is stored in the matched factor. The
+            // device writes numbers with a decimal point, whatever the phone's culture.
+            double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out temp);
             //actual factors
             if (id == "L0")
             {

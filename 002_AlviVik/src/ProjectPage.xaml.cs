@@ -4,6 +4,7 @@ using PCLStorage;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -1020,12 +1021,12 @@ namespace AlviVik
                     {
                         // Builds seconds.hundredths from two bytes of mldpArray, padding with a
                         // zero below 10. For example, bytes 12 and 5 give "12.05" rather than
-                        // "12.5".
-                        timeS = (string.Format("{0}.0{1}", singleton.mldpArray.ElementAt(1), singleton.mldpArray.ElementAt(2)));
+                        // "12.5". The separator is the phone's, which Convert.ToDouble reads.
+                        timeS = (string.Format("{0}{1}0{2}", singleton.mldpArray.ElementAt(1), NumberFormatInfo.CurrentInfo.NumberDecimalSeparator, singleton.mldpArray.ElementAt(2)));
                     }
                     else
                     {
-                        timeS = (string.Format("{0}.{1}", singleton.mldpArray.ElementAt(1), singleton.mldpArray.ElementAt(2)));
+                        timeS = (string.Format("{0}{1}{2}", singleton.mldpArray.ElementAt(1), NumberFormatInfo.CurrentInfo.NumberDecimalSeparator, singleton.mldpArray.ElementAt(2)));
                     }
 
                     // If the time goes backwards, the sample is dropped and the previous time is

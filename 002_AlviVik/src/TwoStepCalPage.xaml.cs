@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 using Xamarin.Forms;
@@ -272,18 +273,18 @@ namespace AlviVik
                 // Send calibration to device
                 UserDialogs.Instance.ShowLoading("Sending Factors...");
                 // Each factor is stored, then sent as "T " followed by its command line. The
-                // number uses default double formatting, so slope 50 and intercept -25 send
-                // "L150\n" and "L0-25\n".
+                // number is written with a decimal point whatever the phone's culture, so slope 50
+                // and intercept -25 send "L150\n" and "L0-25\n".
                 switch (sensorToCal)
                 {
                     case 0: // load
                         Settings.loadConst = forInt;
                         await singleton.SendString("T ");
-                        await singleton.SendString("L0" + forInt + "\n");
+                        await singleton.SendString("L0" + forInt.ToString(CultureInfo.InvariantCulture) + "\n");
 
                         Settings.loadLin = forCon;
                         await singleton.SendString("T ");
-                        await singleton.SendString("L1" + forCon + "\n");
+                        await singleton.SendString("L1" + forCon.ToString(CultureInfo.InvariantCulture) + "\n");
 
                         //hardcode these in, should never change
                         Settings.loadQuad = 0;
@@ -300,11 +301,11 @@ namespace AlviVik
                     case 1: // disp
                         Settings.dispConst = forGap;
                         await singleton.SendString("T ");
-                        await singleton.SendString("D0" + forGap + "\n");
+                        await singleton.SendString("D0" + forGap.ToString(CultureInfo.InvariantCulture) + "\n");
 
                         Settings.dispLin = forCon;
                         await singleton.SendString("T ");
-                        await singleton.SendString("D1" + forCon + "\n");
+                        await singleton.SendString("D1" + forCon.ToString(CultureInfo.InvariantCulture) + "\n");
 
                         Settings.dispQuad = 0;
                         await singleton.SendString("T ");
@@ -318,11 +319,11 @@ namespace AlviVik
                     case 2: // wave
                         Settings.PWaveConst = forInt;
                         await singleton.SendString("T ");
-                        await singleton.SendString("O0" + forInt + "\n");
+                        await singleton.SendString("O0" + forInt.ToString(CultureInfo.InvariantCulture) + "\n");
 
                         Settings.PWaveLin = forCon;
                         await singleton.SendString("T ");
-                        await singleton.SendString("O1" + forCon + "\n");
+                        await singleton.SendString("O1" + forCon.ToString(CultureInfo.InvariantCulture) + "\n");
                         break;
                 }
                 UserDialogs.Instance.HideLoading();

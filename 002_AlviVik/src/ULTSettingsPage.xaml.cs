@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -102,16 +103,19 @@ namespace AlviVik
             }
         }
 
+        /// <summary>
+        /// Numbers go out with a decimal point, whatever the phone's culture.
+        /// </summary>
         private async void SendSettings()
         {
             await singleton.SendString("T ");
-            await singleton.SendString("O0" + Settings.PWaveConst + "\n");
+            await singleton.SendString("O0" + Settings.PWaveConst.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("O1" + Settings.PWaveLin + "\n");
+            await singleton.SendString("O1" + Settings.PWaveLin.ToString(CultureInfo.InvariantCulture) + "\n");
 
             await singleton.SendString("T ");
-            await singleton.SendString("O2" + Settings.FaceToFace + "\n");
+            await singleton.SendString("O2" + Settings.FaceToFace.ToString(CultureInfo.InvariantCulture) + "\n");
         }
     }
 }
