@@ -54,7 +54,8 @@ namespace AlviVik
 
         /// <summary>
         /// Shared by every +/- button; it relies on the Entry being the third child of the button's
-        /// Grid, as each cell in the XAML is laid out.
+        /// Grid, as each cell in the XAML is laid out. The sign changes and every digit stays; text
+        /// that is not a number is left as it is.
         /// </summary>
         protected void PlusMinus(object sender, EventArgs e)
         {
@@ -62,7 +63,8 @@ namespace AlviVik
             Grid parent = (Grid)buttonClicked.Parent;
             Entry pmEntry = (Entry)parent.Children[2];
 
-            pmEntry.Text = (Convert.ToDouble(pmEntry.Text) * -1).ToString("F2");
+            if (double.TryParse(pmEntry.Text, out double value))
+                pmEntry.Text = (value * -1).ToString();
         }
 
         /// <summary>
@@ -87,55 +89,59 @@ namespace AlviVik
             }
         }
 
+        /// <summary>
+        /// Shows each coefficient to at least 3 (inches: 4) decimals and up to 9, so that Set, which
+        /// reads the texts back, keeps small and unedited coefficients.
+        /// </summary>
         private void GetFactors()
         {
             if (Settings.Units == false)
             {
-                loadConst.Text = Settings.loadConst.ToString("F3");
-                loadLin.Text = Settings.loadLin.ToString("F3");
-                loadQuad.Text = Settings.loadQuad.ToString("F3");
-                loadCub.Text = Settings.loadCubic.ToString("F3");
+                loadConst.Text = Settings.loadConst.ToString("0.000######");
+                loadLin.Text = Settings.loadLin.ToString("0.000######");
+                loadQuad.Text = Settings.loadQuad.ToString("0.000######");
+                loadCub.Text = Settings.loadCubic.ToString("0.000######");
 
-                dispConst.Text = Settings.dispConst.ToString("F3");
-                dispLin.Text = Settings.dispLin.ToString("F3");
-                dispQuad.Text = Settings.dispQuad.ToString("F3");
-                dispCub.Text = Settings.dispCubic.ToString("F3");
+                dispConst.Text = Settings.dispConst.ToString("0.000######");
+                dispLin.Text = Settings.dispLin.ToString("0.000######");
+                dispQuad.Text = Settings.dispQuad.ToString("0.000######");
+                dispCub.Text = Settings.dispCubic.ToString("0.000######");
 
-                refLoadConst.Text = Settings.refLoadConst.ToString("F3");
-                refLoadLin.Text = Settings.refLoadLin.ToString("F3");
-                refLoadQuad.Text = Settings.refLoadQuad.ToString("F3");
-                refLoadCub.Text = Settings.refLoadCubic.ToString("F3");
+                refLoadConst.Text = Settings.refLoadConst.ToString("0.000######");
+                refLoadLin.Text = Settings.refLoadLin.ToString("0.000######");
+                refLoadQuad.Text = Settings.refLoadQuad.ToString("0.000######");
+                refLoadCub.Text = Settings.refLoadCubic.ToString("0.000######");
 
-                refDispConst.Text = Settings.refDispConst.ToString("F3");
-                refDispLin.Text = Settings.refDispLin.ToString("F3");
-                refDispQuad.Text = Settings.refDispQuad.ToString("F3");
-                refDispCub.Text = Settings.refDispCubic.ToString("F3");
+                refDispConst.Text = Settings.refDispConst.ToString("0.000######");
+                refDispLin.Text = Settings.refDispLin.ToString("0.000######");
+                refDispQuad.Text = Settings.refDispQuad.ToString("0.000######");
+                refDispCub.Text = Settings.refDispCubic.ToString("0.000######");
             }
             else
             {
-                // Stored load values are kN; dividing by 4.44822162 shows kip, e.g. 44.482 kN
+                // Stored load values are kN; dividing by 4.44822162 shows kip, e.g. 44.4822162 kN
                 // shows as 10.000.
-                loadConst.Text = (Settings.loadConst/4.44822162).ToString("F3");
-                loadLin.Text = (Settings.loadLin / 4.44822162).ToString("F3");
-                loadQuad.Text = (Settings.loadQuad / 4.44822162).ToString("F3");
-                loadCub.Text = (Settings.loadCubic / 4.44822162).ToString("F3");
+                loadConst.Text = (Settings.loadConst/4.44822162).ToString("0.000######");
+                loadLin.Text = (Settings.loadLin / 4.44822162).ToString("0.000######");
+                loadQuad.Text = (Settings.loadQuad / 4.44822162).ToString("0.000######");
+                loadCub.Text = (Settings.loadCubic / 4.44822162).ToString("0.000######");
 
-                // Stored gap values are mm; dividing by 25.4 shows inches to four places, e.g.
-                // 12.7 mm shows as 0.5000.
-                dispConst.Text = (Settings.dispConst / 25.4).ToString("F4");
-                dispLin.Text = (Settings.dispLin / 25.4).ToString("F4");
-                dispQuad.Text = (Settings.dispQuad / 25.4).ToString("F4");
-                dispCub.Text = (Settings.dispCubic / 25.4).ToString("F4");
+                // Stored gap values are mm; dividing by 25.4 shows inches to at least four places,
+                // e.g. 12.7 mm shows as 0.5000.
+                dispConst.Text = (Settings.dispConst / 25.4).ToString("0.0000#####");
+                dispLin.Text = (Settings.dispLin / 25.4).ToString("0.0000#####");
+                dispQuad.Text = (Settings.dispQuad / 25.4).ToString("0.0000#####");
+                dispCub.Text = (Settings.dispCubic / 25.4).ToString("0.0000#####");
 
-                refLoadConst.Text = (Settings.refLoadConst / 4.44822162).ToString("F3");
-                refLoadLin.Text = (Settings.refLoadLin / 4.44822162).ToString("F3");
-                refLoadQuad.Text = (Settings.refLoadQuad / 4.44822162).ToString("F3");
-                refLoadCub.Text = (Settings.refLoadCubic / 4.44822162).ToString("F3");
+                refLoadConst.Text = (Settings.refLoadConst / 4.44822162).ToString("0.000######");
+                refLoadLin.Text = (Settings.refLoadLin / 4.44822162).ToString("0.000######");
+                refLoadQuad.Text = (Settings.refLoadQuad / 4.44822162).ToString("0.000######");
+                refLoadCub.Text = (Settings.refLoadCubic / 4.44822162).ToString("0.000######");
 
-                refDispConst.Text = (Settings.refDispConst / 25.4).ToString("F4");
-                refDispLin.Text = (Settings.refDispLin / 25.4).ToString("F4");
-                refDispQuad.Text = (Settings.refDispQuad / 25.4).ToString("F4");
-                refDispCub.Text = (Settings.refDispCubic/ 25.4).ToString("F4");
+                refDispConst.Text = (Settings.refDispConst / 25.4).ToString("0.0000#####");
+                refDispLin.Text = (Settings.refDispLin / 25.4).ToString("0.0000#####");
+                refDispQuad.Text = (Settings.refDispQuad / 25.4).ToString("0.0000#####");
+                refDispCub.Text = (Settings.refDispCubic/ 25.4).ToString("0.0000#####");
             }
         }
 

@@ -18,8 +18,18 @@ namespace AlviVik
     public partial class TwoStepCalPage : ContentPage
     {
         /// <summary>
+        /// Subscribes each time the page is shown, so the voltage follows the device again after
+        /// the page returns.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            singleton.GotMessage += MessageHandler;
+        }
+
+        /// <summary>
         /// Unsubscribes so the connection singleton stops calling MessageHandler on this page after
-        /// it leaves. The constructor is the only place that subscribes.
+        /// it leaves.
         /// </summary>
         protected override void OnDisappearing()
         {
@@ -45,11 +55,9 @@ namespace AlviVik
         public TwoStepCalPage()
         {
             InitializeComponent();
-            // Must run before MessageHandler is subscribed. The handler and ChangeHeader take the
-            // first header, scale and pointer that ConfigureGauge adds.
+            // Must run before MessageHandler is subscribed in OnAppearing. The handler and
+            // ChangeHeader take the first header, scale and pointer that ConfigureGauge adds.
             ConfigureGauge();
-
-            singleton.GotMessage += MessageHandler;
 
             // Handle panning for physical gauge
             var pgr = new PanGestureRecognizer();
@@ -118,7 +126,11 @@ namespace AlviVik
                     calEntry.Text = string.Empty;
                 });
 
-                double enteredValue = Convert.ToDouble(calibration);
+                if (!double.TryParse(calibration, out double enteredValue))
+                {
+                    DisplayAlert("Error", "Measurement must be a number", "Ok");
+                    return;
+                }
         
                 // The button text is the step state: "Next" captures the first point and "Save"
                 // the second.
@@ -334,7 +346,12 @@ namespace AlviVik
         {
             var strB = (Button)sender;
 
-            Device.BeginInvokeOnMainThread(() => { calEntry.Text = (Convert.ToDouble(calEntry.Text) * -1.0).ToString(); });
+            // Text that is not a number, such as an emptied entry, is left as it is.
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                if (double.TryParse(calEntry.Text, out double value))
+                    calEntry.Text = (value * -1.0).ToString();
+            });
         }
 
         /// <summary>

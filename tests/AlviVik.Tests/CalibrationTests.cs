@@ -14,27 +14,32 @@ namespace AlviVik.Tests
         public void CalibrationHubNeedsPasswordShowsImperialFactorsAndSetSendsMetric()
         {
             Settings.Units = true;
-            Connect();
+            Connect(f => f["L3"] = 0.0004); // a small cubic term
             Assert.Contains("prompt \"Enter Password\": Password [Ok] [Cancel]", Phone.Tap("CalibrationButton"));
             Assert.Contains("alert \"Error\": Wrong Password [Ok]", Phone.Answer("guess"));
             Phone.Answer("Ok");
             OpenCalibration();
             Assert.IsType<CalibrationHub>(Phone.Top);
             Assert.Contains("factorTable: table: Load Polynomial Coefficients [kip] | Gap Polynomial Coefficients [in]", Phone.Show());
-            Assert.Equal("2.248", Text("loadLin"));  // 10 kN / 4.44822162
-            Assert.Equal("0.3937", Text("dispLin")); // 10 mm / 25.4
+            Assert.Equal("2.248089429", Text("loadLin"));  // 10 kN / 4.44822162
+            Assert.Equal("0.393700787", Text("dispLin")); // 10 mm / 25.4
 
             Phone.Type("loadConst", "1");
             Phone.Tap("pmConstLoad");
-            Assert.Equal("-1.00", Text("loadConst"));
+            Assert.Equal("-1", Text("loadConst"));
+            Phone.Tap("pmLinDisp");
+            Assert.Equal("-0.393700787", Text("dispLin"));
+            Phone.Type("loadQuad", "");
+            Assert.DoesNotContain("exception", Phone.Tap("pmQuadLoad"));
             Phone.Type("dispConst", "0.5");
             Assert.Contains("loading: Sending Factors...", Phone.Tap("SetProjButton"));
             Assert.IsType<MainScreen>(Phone.Top);
             var f = Phone.Tester.Factors;
             Assert.Equal(-4.44822162, f["L0"], 6);
-            Assert.Equal(2.248 * 4.44822162, f["L1"], 6);
+            Assert.Equal(10, f["L1"], 6); // what Set reads back keeps every digit shown
+            Assert.Equal(0.0004, f["L3"], 8);
             Assert.Equal(12.7, f["D0"], 6);
-            Assert.Equal(0.3937 * 25.4, f["D1"], 6);
+            Assert.Equal(-10, f["D1"], 6);
             Assert.Equal(12.7, Settings.dispConst, 6);
 
             Phone.Device(false);
@@ -50,6 +55,10 @@ namespace AlviVik.Tests
             Assert.Equal("Load [kN]", Header());
             Assert.Contains("alert \"Error\": Measurement cannot be empty [Ok]", Phone.Tap("nextCal"));
             Phone.Answer("Ok");
+            Phone.Type("calEntry", "-");
+            Assert.Contains("alert \"Error\": Measurement must be a number [Ok]", Phone.Tap("nextCal"));
+            Phone.Answer("Ok");
+            Assert.DoesNotContain("exception", Phone.Tap("pmCal")); // on the emptied entry
 
             Phone.Sensor(load: 16384);
             Assert.Equal("1.250", Text("currentVol"));
