@@ -75,7 +75,8 @@ namespace AlviVik
                 if (double.TryParse(entryConst.Text, out double newValue))
                 {
                     // This only runs while the entry has focus, so text set from code (such as
-                    // ChangeUnits or PlusMinus) does not convert and store the value again.
+                    // ChangeUnits or PlusMinus) does not convert and store the value again;
+                    // PlusMinus stores its sign change itself.
                     if (entryConst.IsFocused)
                     {
                         if (!Settings.Units)
@@ -162,9 +163,20 @@ namespace AlviVik
             // that layout changes, the cast fails.
             var entries = ((Grid)((Button)sender).Parent).Children[2];
             var entry = (Entry)entries;
-            // Text that does not parse as a number is left unchanged.
+            // Text that does not parse as a number is left unchanged. The handlers store only typed
+            // text, so the stored coefficient changes its sign here.
             if (double.TryParse(entry.Text, out double value))
+            {
                 entry.Text = (value * -1.0).ToString("F2");
+                if (entry == entryConst)
+                    Settings.quConst = -Settings.quConst;
+                else if (entry == entryLin)
+                    Settings.quLin = -Settings.quLin;
+                else if (entry == entryQuad)
+                    Settings.quQuad = -Settings.quQuad;
+                else if (entry == entryCub)
+                    Settings.quCubic = -Settings.quCubic;
+            }
         }
         private void GetSettings()
         {

@@ -78,9 +78,18 @@ namespace AlviVik
         protected void PlusMinus(object sender, EventArgs e)
         {
             var strB = (Button)sender;
-            // Assumes the button sits in a Grid whose third child is the entry to negate.
+            // Assumes the button sits in a Grid whose third child is the entry to negate. Text that
+            // is not a number is left as it is. The handlers store only typed text, so the stored
+            // value changes its sign here.
             var current = (Entry)((Grid)strB.Parent).Children[2];
-            current.Text = (Convert.ToDouble(current.Text) * -1.0).ToString("F2");
+            if (double.TryParse(current.Text, out double value))
+            {
+                current.Text = (value * -1.0).ToString("F2");
+                if (current == ULTConstEntry)
+                    AlviVik.Helpers.Settings.PWaveConst = -AlviVik.Helpers.Settings.PWaveConst;
+                else if (current == ULTLinEntry)
+                    AlviVik.Helpers.Settings.PWaveLin = -AlviVik.Helpers.Settings.PWaveLin;
+            }
         }
 
         private void GetSettings()

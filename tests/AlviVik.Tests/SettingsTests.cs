@@ -37,6 +37,7 @@ namespace AlviVik.Tests
             Assert.Equal(2 * 6.89475908, Settings.quLin, 6);
             Phone.Tap("pmLin");
             Assert.Equal("-2.00", Text("entryLin"));
+            Assert.Equal(-2 * 6.89475908, Settings.quLin, 6);
         }
 
         [Fact]
@@ -47,6 +48,9 @@ namespace AlviVik.Tests
             Phone.Tab(1);
             Phone.Toggle("ULTSwitch");
             Phone.Type("ULTConstEntry", "-11.5");
+            Phone.Tap("pmULTConst");
+            Phone.Type("ULTLinEntry", "");
+            Assert.DoesNotContain("exception", Phone.Tap("pmULTLin"));
             Phone.Type("ULTLinEntry", "25.5");
             Phone.Type("FaceToFaceEntry", "7.25");
             Phone.Type("ULTThreshEntry", "2");
@@ -57,7 +61,7 @@ namespace AlviVik.Tests
             // two can interleave at the tester (SendString does not queue them).
             Phone.Tab(0);
             var f = Phone.Tester.Factors;
-            Assert.Equal(new[] { -11.5, 25.5, 7.25 }, new[] { f["O0"], f["O1"], f["O2"] });
+            Assert.Equal(new[] { 11.5, 25.5, 7.25 }, new[] { f["O0"], f["O1"], f["O2"] });
             Phone.Back();
             Assert.Equal("P-Wave Vel., m/s", Text("pwaveTitleLbl")); // shown on Main now
         }
