@@ -476,12 +476,13 @@ namespace AlviVik
                 w2Entry.Text = "";
                 readW2But.Text = "Read";
                 readW2But.BackgroundColor = Color.FromHex("#0072C6");
-            });
 
-            if (Settings.AutoMode)
-            {
-                GetNextShadow();
-            }
+                // The next entry to fill is looked for once the texts above are cleared.
+                if (Settings.AutoMode)
+                {
+                    GetNextShadow();
+                }
+            });
 
         }
 

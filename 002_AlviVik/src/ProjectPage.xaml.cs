@@ -204,8 +204,8 @@ namespace AlviVik
                         }
                     }
                     thisProject = projAccess.GetProject(singleton.currentProject);
-                    // Last() throws if the deletion left the project empty.
-                    specimenCounter = thisProject.Specimens.Last().SpecNo;
+                    // A project left without specimens has no current one (0).
+                    specimenCounter = thisProject.Specimens.LastOrDefault()?.SpecNo ?? 0;
                     GetSpecimen();
                     UpdateAverages();
                 }
@@ -414,9 +414,9 @@ namespace AlviVik
             try
             {
                 // The current specimen comes from specimenCounter. A null Specimens list throws
-                // ArgumentNullException from Last and is swallowed, while an empty list throws
-                // InvalidOperationException, which is not caught.
-                totalSpecNo = thisProject.Specimens.Last().SpecNo;
+                // ArgumentNullException, which is swallowed, and an empty list gives 0, so
+                // neither shows a specimen.
+                totalSpecNo = thisProject.Specimens.LastOrDefault()?.SpecNo ?? 0;
                 if (totalSpecNo > 0)
                 {
                     Specimen currentSpecimen = thisProject.Specimens.Find(item => item.SpecNo == specimenCounter);
@@ -572,17 +572,18 @@ namespace AlviVik
                         peakLoads.Add(new PkLoadDataModel(Speci.SpecNo, Speci.PkLoad, (Speci.PkLoad / 4.44822162)));
                     }
                 });
-            double avgQu = thisProject.Specimens.Average(specInProj => specInProj.Qu);
-            double avgPkLoad = thisProject.Specimens.Average(specInProj => specInProj.PkLoad);
-            double avgIs50 = thisProject.Specimens.Average(specInProj => specInProj.Is50);
-            double avgIs = thisProject.Specimens.Average(specInProj => specInProj.Is);
-            double avgPVel = thisProject.Specimens.Average((specInProj => specInProj.PVelocity));
+            // A project without specimens averages to 0.
+            var specimens = thisProject.Specimens.DefaultIfEmpty(new Specimen());
+            double avgQu = specimens.Average(specInProj => specInProj.Qu);
+            double avgPkLoad = specimens.Average(specInProj => specInProj.PkLoad);
+            double avgIs50 = specimens.Average(specInProj => specInProj.Is50);
+            double avgIs = specimens.Average(specInProj => specInProj.Is);
+            double avgPVel = specimens.Average((specInProj => specInProj.PVelocity));
 
             if (AlviVik.Helpers.Settings.Units)
             {
                 // Averages are taken over stored SI values, including specimens that are still
-                // zero. Dividing by 6.89475728 turns MPa into ksi. Average throws on an empty
-                // list.
+                // zero. Dividing by 6.89475728 turns MPa into ksi.
                 avgQu = avgQu / 6.89475728;
                 avgPkLoad = avgPkLoad / 4.44822162;
                 avgIs50 = avgIs50 / 6.89475728;
@@ -593,7 +594,7 @@ namespace AlviVik
                 {
                     avgQuLbl.Text = avgQu.ToString("F0");
                     avgPkLoadLbl.Text = avgPkLoad.ToString("F1");
-                    avgIs50Lbl.Text = avgIs50.ToString("F0");
+                    avgIs50Lbl.Text = avgIs50.ToString("F2");
                     // These two averages are shown in no label and are kept only for the CSV
                     // export.
                     avgIsString = avgIs.ToString("F2");

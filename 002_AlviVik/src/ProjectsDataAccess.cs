@@ -208,10 +208,9 @@ namespace AlviVik
                         ++i;
                     }
                 }
-                // The update only runs when no stored project already has this name, and returns
-                // false otherwise. An existing project saved under its own unchanged name
-                // therefore returns false.
-                if (i == 0)
+                // The update runs when a stored project has this name, its key, and returns false
+                // when there is none to update.
+                if (i != 0)
                 {
                     database.UpdateWithChildren(projectInstance);
                     return true;
@@ -230,13 +229,9 @@ namespace AlviVik
             {
                 foreach (var proj in Projects)
                 {
-                    // A non-null name is treated as an existing row and goes to Update; a null
-                    // name goes to Insert.
-                    if (proj.Name != null)
-                    {
-                        database.Update(proj);
-                    }
-                    else
+                    // A stored project is updated and a new one inserted. A project without a name
+                    // has no key and cannot be stored.
+                    if (proj.Name != null && database.Update(proj) == 0)
                     {
                         database.Insert(proj);
                     }
@@ -267,7 +262,7 @@ namespace AlviVik
         }
 
         /// <summary>
-        /// Method to delete every project from the database and make call to create new Observable collection for the app.
+        /// Method to delete every project from the database and empty the Observable collection for the app.
         /// </summary>
         public void DeleteAllProjects()
         {
@@ -279,10 +274,9 @@ namespace AlviVik
                 database.CreateTable<Project>();
             }
 
-            Projects = null;
-            // A new collection instance is assigned, so views still bound to the old one do not
-            // see that it is now empty.
-            Projects = new ObservableCollection<Project>(database.Table<Project>());
+            // The collection is cleared rather than replaced, so views bound to it see that it is
+            // now empty.
+            Projects.Clear();
         }
 
 

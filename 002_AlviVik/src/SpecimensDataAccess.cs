@@ -143,9 +143,9 @@ namespace AlviVik
             {
                 foreach (var spec in Specimens)
                 {
-                    // SpecNo is used to decide between Update and Insert, while rows are keyed by
-                    // Id. A specimen numbered 0 is always inserted again.
-                    if (spec.SpecNo != 0)
+                    // Rows are keyed by Id, which SQLite assigns on insert, so a specimen with an
+                    // Id is updated and one without is inserted.
+                    if (spec.Id != 0)
                     {
                         database.Update(spec);
                     }
@@ -167,9 +167,9 @@ namespace AlviVik
         public int DeleteSpecimen(Specimen specimenInstance)
         {
             int specNumber = specimenInstance.SpecNo;
-            // Only specimens numbered 0 skip the database delete. The delete itself matches the
-            // row by Id.
-            if (specNumber != 0)
+            // Only specimens never stored, with Id 0, skip the database delete. The delete itself
+            // matches the row by Id.
+            if (specimenInstance.Id != 0)
             {
                 lock (collisionLock)
                 {
@@ -183,8 +183,8 @@ namespace AlviVik
         }
 
         /// <summary>
-        ///Deletes every Specimen from the app. DropTable() flushes the database, the CreateTable() command reestablishes the DB, then the table object
-        /// is passed to the observable collection.
+        ///Deletes every Specimen from the app. DropTable() flushes the database, the CreateTable() command reestablishes the DB, then the observable
+        /// collection is emptied.
         /// </summary>
         public void DeleteAllSpeciemens()
         {
@@ -196,10 +196,9 @@ namespace AlviVik
                 database.CreateTable<Specimen>();
             }
 
-            Specimens = null;
-            // A new collection instance is assigned, so views still bound to the old one do not
-            // see that it is now empty.
-            Specimens = new ObservableCollection<Specimen>(database.Table<Specimen>());
+            // The collection is cleared rather than replaced, so views bound to it see that it is
+            // now empty.
+            Specimens.Clear();
         }
     }
 }

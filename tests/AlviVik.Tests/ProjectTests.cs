@@ -148,16 +148,21 @@ namespace AlviVik.Tests
                 Phone.Tester.Gap = gap ?? Phone.Tester.Gap;
                 return Phone.Wait(0.6); // a few frames
             }
-            Assert.Contains("alert \"Error\": Threshold met with no deformation, please remove load and retry [Ok]", Load(1000));
+            Phone.Type("diamEntry", "50");
+            Phone.Type("w1Entry", "50");
+            Phone.Tap("typeLbl"); // Axial: the entries are emptied and D is next
+            var shown = Load(1000);
+            Assert.Contains("alert \"Error\": Threshold met with no deformation, please remove load and retry [Ok]", shown);
+            Assert.DoesNotContain("Dimensions cannot be equal to zero", shown);
             Phone.Answer();
             Load(0, 13107);
             Assert.Contains("sound: sweet-alert.wav", Load(1000));
             Assert.Equal(("10.00", ""), Phone.Ui(() => (Phone.Find<Entry>("diamEntry").Text, Phone.Find<Entry>("w1Entry").Text)));
             Load(0, 26214);
-            var shown = Load(1000);
+            shown = Load(1000);
             Assert.Contains("page: Project (ProjectPage)", shown);
             Assert.Contains("sound: pleasant-done.wav", shown);
-            Assert.Equal(("20.00", "10.00"), (Text("dLbl"), Text("w1Lbl")));
+            Assert.Equal(("10.00", "20.00"), (Text("dLbl"), Text("w1Lbl")));
         }
 
         [Fact]
@@ -178,7 +183,7 @@ namespace AlviVik.Tests
             Phone.Sensor(load: 0);
             var rate = Text("loadRateLbl");
             Phone.Event('m');
-            Assert.Equal(("20.0", "8", "192"), (Text("avgPkLoadLbl"), Text("avgIs50Lbl"), Text("avgQuLbl")));
+            Assert.Equal(("20.0", "8.00", "192"), (Text("avgPkLoadLbl"), Text("avgIs50Lbl"), Text("avgQuLbl")));
             var s = Stored("Granite").Single();
             Assert.Equal((20.0, 8.0, 8.0, 192.0, 232.0), (s.PkLoad, s.Is, s.Is50, s.Qu, s.PVelocity));
             Assert.NotEqual("0", rate);
@@ -225,6 +230,10 @@ namespace AlviVik.Tests
             Phone.Tab(1);
             Phone.Tap("projectView", 0);
             Assert.Equal(("Status: Test Paused", "1 of 3"), (Text("statusLabel"), Text("specimenLbl")));
+            Phone.Swipe("relLay", -600);
+            Assert.Equal(("3 of 3", "43.00"), (Text("specimenLbl"), Text("dLbl")));
+            Phone.Swipe("relLay", 600);
+            Assert.Equal(("1 of 3", "41.00"), (Text("specimenLbl"), Text("dLbl")));
             Phone.Swipe("relLay", -150);
             Assert.Equal(("2 of 3", "42.00"), (Text("specimenLbl"), Text("dLbl")));
 
@@ -235,7 +244,35 @@ namespace AlviVik.Tests
             Assert.Equal(("1 of 2", "41.00"), (Text("specimenLbl"), Text("dLbl")));
             Assert.Equal(new[] { (1, 41.0), (2, 43.0) }, Stored("Core").Select(s => (s.SpecNo, s.Diameter)));
 
+            Phone.Tap("DeleteButton");
+            Phone.Answer("Yes");
+            Phone.Tap("DeleteButton");
+            Assert.DoesNotContain("exception", Phone.Answer("Yes")); // the last one
+            Assert.Empty(Stored("Core"));
             Assert.Contains("page: Measurements (MeasurementsPage)", Phone.Tap("AddButton"));
+        }
+
+        [Fact]
+        public void DataAccessInsertsNewRowsOnceAndUpdatesStoredOnes()
+        {
+            Phone.Start();
+            var (updated, description) = Phone.Ui(() =>
+            {
+                var specimens = new SpecimensDataAccess();
+                var projects = new ProjectsDataAccess();
+                projects.AddNewProject("Kept", "first", "J-1", "B-1", "Pit", "Up", "2%");
+                projects.SaveAllProjects();
+                var kept = projects.GetProject("Kept");
+                kept.Description = "edited";
+                var done = projects.UpdateProject(kept);
+
+                specimens.AddNewSpecimen(2, 50, 40, 0, 0, 0, 0, 0, "Axial", 0, 0, "Kept");
+                specimens.SaveAllSpecimens();
+                specimens.SaveAllSpecimens();
+                return (done, projects.GetProject("Kept").Description);
+            });
+            Assert.Equal((true, "edited"), (updated, description));
+            Assert.Equal(new[] { 2 }, Stored("Kept").Select(s => s.SpecNo));
         }
 
         [Fact]
