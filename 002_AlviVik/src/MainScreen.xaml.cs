@@ -1076,6 +1076,10 @@ namespace AlviVik
                     //loops through each line starting at 16 as that's where specimens begin
                     for (int i = 16; i < fileLines.Length; i++)
                     {
+                        // A blank line, such as the one after a final newline, holds no specimen.
+                        if (string.IsNullOrWhiteSpace(fileLines[i]))
+                            continue;
+
                         string[] specLine = fileLines[i].Split(';');
 
                         double a, b, m, u, d, v, s, du, ms;
@@ -1149,7 +1153,11 @@ namespace AlviVik
                     await DisplayAlert("Error", "Imported project has the same name as existing project", "Ok");
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // A file that does not follow the layout above stops the import, and the user is told.
+                await DisplayAlert("Error", fileToParse.Name + " could not be imported, please check the file", "Ok");
+            }
         }
     }
 }

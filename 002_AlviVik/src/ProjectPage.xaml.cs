@@ -669,7 +669,7 @@ namespace AlviVik
             }
             string creationDate = "Project Created:\t" + thisProject.CreatedDate.ToString("g");
             string fileCreationDate = "CSV Created:\t" + DateTime.Now.ToString("g");
-            string projectName = "\uFEFFProject Name:\t" + thisProject.Name;
+            string projectName = "Project Name:\t" + thisProject.Name;
             string serialNumber = "Serial Number:\t" + AlviVik.Helpers.Settings.SerialNumber;
             string jobNumber = "Job Number:\t" + thisProject.JobNo;
             string unitSystem = "Unit System:\t" + units;
@@ -810,7 +810,8 @@ namespace AlviVik
             {
                 File.Delete(path);
             }
-            File.WriteAllText(path, messageString, Encoding.UTF32);
+            // UTF-16 with its byte order mark, which spreadsheet tools read as tab-separated text.
+            File.WriteAllText(path, messageString, Encoding.Unicode);
 
             if (intent == "mail")
             {

@@ -33,6 +33,7 @@ namespace AlviVik.Tests
         {
             StartConnected();
             var file = ImportFile("Ridge", "SI", true, "1;Diametral;50;45;0;12.5;5;5.2;125;4100;30", "2;Axial;40;60;0;10;4.1;4.3;103;3900;25");
+            File.AppendAllText(file, "\n"); // a final newline
             Assert.Contains("alert \"Project Imported\": Ridge.csv was successfully imported. [Ok]", Phone.Start(file));
             Phone.Answer();
             Assert.IsType<PreviousProjectsPage>(Phone.Top);
@@ -87,6 +88,8 @@ namespace AlviVik.Tests
             Assert.Equal(new[] { 50.8, 38.1, 0, 13.344, 3.4475, 4.137, 103.425, 0, 26.688 },
                 new[] { plain.Item3, plain.Item4, plain.Item5, plain.Item6, plain.Item7, plain.Item8, plain.Item9, plain.Item10, plain.Item11 }, new Near());
             Assert.Equal((1, "Axial", 50.0, 40.0, 0.0, 12.0, 4.0, 4.5, 100.0, 0.0, 20.0), Row(Stored("SiPlain").Single()));
+
+            Assert.Contains("alert \"Error\": Bad.csv could not be imported, please check the file [Ok]", Phone.Start(ImportFile("Bad", "SI", false, "1;Axial;fifty")));
         }
 
         class Near : IEqualityComparer<double>
@@ -109,8 +112,8 @@ namespace AlviVik.Tests
             var csv = Path.Combine(Home, "Projects", "LORVOFEN-0001.csv");
             Assert.Contains("e-mail: to lab@quarry.test; subject \"Beta Test Results\"; body \"Please find attached the results from your " +
                 "Point Load Tester with Serial Number: LORVOFEN-0001\"; attachment content://com.EVNOTRA.LORVOFEN.myfileprovider/", mail);
-            var lines = File.ReadAllText(csv, Encoding.UTF32).Split('\n');
-            Assert.Equal("\uFEFFProject Name:\tBeta", lines[0]);
+            var lines = File.ReadAllText(csv, Encoding.Unicode).Split('\n');
+            Assert.Equal("Project Name:\tBeta", lines[0]);
             Assert.Equal("1\tDiametral\t50\t48\t0\t0\t0\t0\t0\tN/A\t0", lines.Last());
 
             var saved = Path.Combine(System.Environment.GetEnvironmentVariable("EXTERNAL_STORAGE") ?? Path.Combine(Home, "sdcard"), "EVNOTRA", "LORVOFEN", "LORVOFEN-0001.csv");
