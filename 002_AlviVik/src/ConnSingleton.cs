@@ -332,9 +332,16 @@ namespace AlviVik
                     this.matchingServices = 0;
                     break;
                 case ConnectionStatus.Disconnected:
-                    // The characteristic is cleared and both subscriptions are disposed, so a
-                    // reconnect must subscribe again.
+                    // The characteristic is cleared, both subscriptions are disposed and
+                    // setToNotify is reset, so a reconnect subscribes again. A frame cut off by the
+                    // drop is forgotten, so the parser starts the next link at a header.
                     this.mldpChara = null;
+                    this.setToNotify = false;
+                    this.byteNo = 0;
+                    this.CounterF = 0;
+                    this.CounterZ = 0;
+                    this.mldpArray.Clear();
+                    this.mldpData = "";
                     if (this.charSub != null)
                         this.charSub.Dispose();
                     if (this.statusSub != null)
