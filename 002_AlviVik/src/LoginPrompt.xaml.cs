@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Pages;
@@ -10,6 +11,11 @@ namespace AlviVik
 {
 	public partial class LoginPrompt : PopupPage
 	{
+        // The app holds only a salted PBKDF2 hash of the password, so the password cannot be read
+        // from it.
+        static readonly byte[] passwordSalt = Convert.FromBase64String("wvezrmeTSB7zFfKLl5hU8g==");
+        const string passwordHash = "swnrHWS6+vG6zE0FOluKnTJZX45OwaWGV2R6aXApr3U=";
+
 		public LoginPrompt ()
 		{
 			InitializeComponent ();
@@ -73,7 +79,7 @@ namespace AlviVik
         private void passVerification() {
             // On a match the popup closes before the calibration page is pushed; on a mismatch the
             // entry is emptied so the user can try again.
-            if (passEntry.Text == "evnotra")
+            if (IsPassword(passEntry.Text))
             {
                 Navigation.PopPopupAsync();
                 Navigation.PushAsync(new CalibrationHub());
@@ -83,6 +89,12 @@ namespace AlviVik
                 DisplayAlert("Error", "Wrong Password", "Ok");
                 passEntry.Text = "";
             }
+        }
+
+        static bool IsPassword(string text)
+        {
+            using (var kdf = new Rfc2898DeriveBytes(text ?? "", passwordSalt, 10000))
+                return Convert.ToBase64String(kdf.GetBytes(32)) == passwordHash;
         }
 	}
 }

@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
 using Rg.Plugins.Popup.Extensions;
 using Xamarin.Forms;
 using Xunit;
@@ -65,6 +69,10 @@ namespace AlviVik.Tests
             Phone.Tap("acceptButton");
             Assert.IsType<CalibrationHub>(Phone.Top);
             Assert.Null(Phone.Dialog);
+
+            // Nor does the app hold it as a string of its own: a user string is its length, 2n + 1, then UTF-16.
+            var literal = new byte[] { 15 }.Concat(Encoding.Unicode.GetBytes("evnotra")).ToArray();
+            Assert.Equal(-1, File.ReadAllBytes(typeof(LoginPrompt).Assembly.Location).AsSpan().IndexOf(literal));
         }
     }
 }
