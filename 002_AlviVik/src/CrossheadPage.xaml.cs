@@ -65,6 +65,10 @@ namespace AlviVik
         /// </summary>
         private void OnImageTapped(object sender, EventArgs e)
         {
+            // A tap during the fade is dropped, so the position and the picture stay together.
+            if (fading)
+                return;
+
             if(Helpers.Settings.CrossheadPosition < 5)
             {
                 Helpers.Settings.CrossheadPosition = Helpers.Settings.CrossheadPosition + 1;
@@ -79,9 +83,8 @@ namespace AlviVik
         }
 
         /// <summary>
-        /// The fading flag drops taps that arrive during the 400 ms fade, but the setting has
-        /// already moved on, so the picture can lag behind the stored position until the next tap.
-        /// Positions 0 to 5 run from the bottom hole up to the top hole.
+        /// The fading flag marks the 400 ms fade, during which OnImageTapped drops taps. Positions 0
+        /// to 5 run from the bottom hole up to the top hole.
         /// </summary>
         async void changeImage()
         {

@@ -126,9 +126,8 @@ namespace AlviVik
                         ScanType = BleScanType.Balanced
                     }).Subscribe(singleton.DeviceDiscovered);
 
-                    // This flag is never set to false before the loop below runs. The change at
-                    // the later assignment comes after the list is already built.
-                    bool connDeviceIsNull = true;
+                    // While connected, the connected device is listed first, with a check mark.
+                    bool connDeviceIsNull = singleton.connStatus != "connected";
 
                     await Task.Delay(2000);
                     UserDialogs.Instance.HideLoading();
