@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Linq;
 using Xunit;
 
 namespace AlviVik.Tests
@@ -38,12 +39,14 @@ namespace AlviVik.Tests
                 Assert.Equal(20.4, f["L1"], 9);
                 Phone.Back();
                 Phone.Back();
+                Phone.Wait(2.5); // past the Main screen's auto reset: its Q and P must not split the ULT lines
 
                 Phone.Tap("SettingsButton");
                 Phone.Tab(1);
                 Phone.Type("FaceToFaceEntry", "7,25");
                 Phone.Tab(0);
                 Assert.Equal(7.25, f["O2"]);
+                Assert.Equal(new[] { "D0", "D1", "D2", "D3", "L0", "L1", "L2", "L3", "O0", "O1", "O2" }, f.Keys.OrderBy(k => k));
                 Phone.Back();
 
                 NewProject("Komma");
