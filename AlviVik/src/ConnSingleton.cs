@@ -128,9 +128,9 @@ namespace AlviVik
                     if (!this.setToNotify)
                     {
                         this.mldpChara = characteristic;
-                        var stuff = new object();
+                        var subscribeLock = new object();
 
-                        lock (stuff)
+                        lock (subscribeLock)
                         {
                             charSub = characteristic.RegisterAndNotify(false).Subscribe(Characteristic_ValueUpdated);
                             // This blocks the calling thread for one second after subscribing,
@@ -163,20 +163,19 @@ namespace AlviVik
         /// </summary>
         public void Characteristic_ValueUpdated(CharacteristicGattResult result)
         {
-            int i = 0;
             if (result == null)
                 return;
 
             byte[] dataArray = result.Data;
 
-            for (int arrayCount = 0; arrayCount<dataArray.Length; i++, arrayCount++ )
+            for (int arrayCount = 0; arrayCount<dataArray.Length; arrayCount++ )
             {
                 Byte b = dataArray[arrayCount];
                 Char value = Convert.ToChar(b);
 
                 String stringval;
 
-                String thing = value.ToString();
+                String text = value.ToString();
                 if (CounterF < 2 && CounterZ < 2)//State == 0
                 {
                     if (value == 'F')
@@ -209,14 +208,14 @@ namespace AlviVik
                                 if ((value == 'm') || (value == 'e'))
                                 {
                                     this.CounterF = 0;
-                                    this.mldpData = thing;
+                                    this.mldpData = text;
                                     GotMessage?.Invoke(mldpData);
                                     mldpData = "";
                                 }
                                 else
                                 {
                                     this.byteNo++;
-                                    mldpArray.Add(thing);
+                                    mldpArray.Add(text);
                                 }
                                 break;
                             case 1:
@@ -247,13 +246,13 @@ namespace AlviVik
                             case 6:
                             case 9:
                                 this.byteNo++;
-                                mldpArray.Add(thing);
+                                mldpArray.Add(text);
                                 break;
                             // The fourth value is not raised here. It waits in the list for the
                             // final byte.
                             case 11:
                                 this.byteNo++;
-                                this.tempValue |= (byte)(dataArray[arrayCount]);
+                                this.tempValue |= dataArray[arrayCount];
                                 stringval = this.tempValue.ToString();
 
                                 this.mldpArray.Add(stringval);
@@ -280,7 +279,7 @@ namespace AlviVik
                     }
                     else if (this.CounterZ >= 2)//State == 1
                     {
-                        if (thing == "\n")
+                        if (text == "\n")
                         {
                             if (result.Data != null)
                             {
@@ -291,11 +290,11 @@ namespace AlviVik
                         }
                         else if (!string.IsNullOrEmpty(mldpData))
                         {
-                            mldpData = mldpData + thing;
+                            mldpData = mldpData + text;
                         }
                         else
                         {
-                            mldpData = thing;
+                            mldpData = text;
                         }
                     }
                 }
