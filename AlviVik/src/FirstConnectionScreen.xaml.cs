@@ -57,9 +57,8 @@ namespace AlviVik
                     {
                         CrossBleAdapter.Current = await CrossBleAdapter.AdapterScanner.FindAdapters();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var err = ex;
                         await DisplayAlert("Error", "Bluetooth adapter not detected, please check for hardware issues", "Ok");
                         return;
                     }
@@ -122,8 +121,8 @@ namespace AlviVik
                 }
                 else //if not, display error
                 {
-                    var err = await DisplayAlert("Error", "No LORVOFEN Devices found within range, please contact EVNOTRA if the problem persists", "EVNOTRA Support", "Ok");
-                    if (err)
+                    var answer = await DisplayAlert("Error", "No LORVOFEN Devices found within range, please contact EVNOTRA if the problem persists", "EVNOTRA Support", "Ok");
+                    if (answer)
                     {
                         Device.OpenUri(new Uri("http://www.evnotra.example/?s=support&p=contact"));
                     }
@@ -136,11 +135,11 @@ namespace AlviVik
         {
             // Each list item is a BLEDevice built from a discovered device's name, so only the
             // name can be matched back.
-            var dispName = ((BLEDevice)e.Item);
+            var tapped = (BLEDevice)e.Item;
             //find the device in the singleton that was tapped
             foreach (IDevice dev in singleton.DiscoveredDevices)
             {
-                if (dev.Name == dispName.DisplayName)
+                if (dev.Name == tapped.DisplayName)
                 {
                     //show loading dialogue until device is connected
                     UserDialogs.Instance.ShowLoading("Connecting...");

@@ -127,7 +127,7 @@ namespace AlviVik
                     }).Subscribe(singleton.DeviceDiscovered);
 
                     // While connected, the connected device is listed first, with a check mark.
-                    bool connDeviceIsNull = singleton.connStatus != "connected";
+                    bool notConnected = singleton.connStatus != "connected";
 
                     await Task.Delay(2000);
                     UserDialogs.Instance.HideLoading();
@@ -141,12 +141,11 @@ namespace AlviVik
                         bool connDeviceAdded = false;
                         foreach (IDevice dev in singleton.DiscoveredDevices)
                         {
-                            if (connDeviceIsNull == true)
+                            if (notConnected == true)
                             {
                                 if (!String.IsNullOrWhiteSpace(dev.Name))
                                 {
-                                    string d = dev.Name;
-                                    BLENames.Add(d);
+                                    BLENames.Add(dev.Name);
                                 }
                             }
                             else
@@ -159,8 +158,7 @@ namespace AlviVik
 
                                 if (!String.IsNullOrWhiteSpace(dev.Name) && dev.Name != singleton.ConnectedDevice.Name)
                                 {
-                                    string d = dev.Name;
-                                    BLENames.Add(d);
+                                    BLENames.Add(dev.Name);
                                 }
                             }
                         }
@@ -172,7 +170,7 @@ namespace AlviVik
 
                             if(singleton.connStatus == "connected")
                             {
-                                connDeviceIsNull = false;
+                                notConnected = false;
                                 act = "Disconnect";
                             }
 
@@ -1021,13 +1019,13 @@ namespace AlviVik
             List<Specimen> specListForProject = new List<Specimen>();
             try
             {
-                string projectName = "N/A"; ;
-                string makeModel = "N/A"; ;
-                string cNumber = "N/A"; ;
-                string specdim = "N/A"; ; 
-                string utmname = "N/A"; ;
-                string setter = "N/A"; ;
-                string addID = "N/A"; ;
+                string projectName = "N/A";
+                string makeModel = "N/A";
+                string cNumber = "N/A";
+                string specdim = "N/A"; 
+                string utmname = "N/A";
+                string setter = "N/A";
+                string addID = "N/A";
 
                 string sampleIDtype = "1/1";
                 bool unitType = false; //true = imperial, false = metric
