@@ -92,8 +92,7 @@ namespace AlviVik
 
         protected async override void OnAppearing() // On appearing code
         {
-            singleton.GotMessage +=
-                new ConnSingleton.messageReceived(MessageHandler);
+            singleton.GotMessage += MessageHandler;
 
             // Both commands are sent after subscribing, so their replies reach MessageHandler.
             await singleton.SendString("P");
@@ -120,8 +119,7 @@ namespace AlviVik
         {
             // A new delegate over the same method compares equal, so this removes the subscription
             // added in OnAppearing.
-            singleton.GotMessage -=
-                new ConnSingleton.messageReceived(MessageHandler);
+            singleton.GotMessage -= MessageHandler;
 
             // If this page was reached from new-project setup and is left without saving a
             // specimen, the newly created project is removed. Saving sets lastPage to "measdone"
@@ -380,14 +378,13 @@ namespace AlviVik
                         // navigating on after a save.
                         singleton.lastPage = "measdone";
 
-                        bool t = await AddSpecimen();
+                        bool added = await AddSpecimen();
 
-                        if (t)
+                        if (added)
                         {
                             // The handler is unsubscribed before navigating so that load messages
                             // stop triggering captures or saves on this page.
-                            singleton.GotMessage -=
-                                new ConnSingleton.messageReceived(MessageHandler);
+                            singleton.GotMessage -= MessageHandler;
 
 
                             Device.BeginInvokeOnMainThread(() =>
@@ -620,7 +617,7 @@ namespace AlviVik
 
             projAccess.UpdateProject(proj);
 
-            return await Task.FromResult(true);
+            return true;
         }
 
         private void MessageHandler(string PLTmessage) // LORVOFEN message handler
@@ -649,15 +646,15 @@ namespace AlviVik
             if (messageType == "l")
             {
                 // Get the force
-                double forceSampleN = +Settings.loadConst + Settings.loadLin * AD_Sample + Settings.loadQuad * Math.Pow(AD_Sample, 2) + Settings.loadCubic * Math.Pow(AD_Sample, 3);
+                double forceSampleKN = Settings.loadConst + Settings.loadLin * AD_Sample + Settings.loadQuad * Math.Pow(AD_Sample, 2) + Settings.loadCubic * Math.Pow(AD_Sample, 3);
 
                 // Convert
-                double forceSampleLb = forceSampleN / 4.4482;
+                double forceSampleKip = forceSampleKN / 4.4482;
 
                 // Output the values in their appropriate units
-                if (forceSampleN < 0)
+                if (forceSampleKN < 0)
                 {
-                    // Negative calibrated force is shown as zero, but the raw forceSampleN is
+                    // Negative calibrated force is shown as zero, but the raw forceSampleKN is
                     // still used for the threshold checks below.
                     knValS = "0";
                     kipValS = "0";
@@ -665,8 +662,8 @@ namespace AlviVik
                 else
                 {
 
-                    knValS = forceSampleN.ToString("F2");
-                    kipValS = forceSampleLb.ToString("F2");
+                    knValS = forceSampleKN.ToString("F2");
+                    kipValS = forceSampleKip.ToString("F2");
                 }
 
                 if (!Settings.Units)
@@ -685,7 +682,7 @@ namespace AlviVik
                 }
 
                 // Check for "starting load" threshold
-                if (forceSampleN >= Settings.StartLoad && readyToGo){
+                if (forceSampleKN >= Settings.StartLoad && readyToGo){
                     // Auto-save happens only when GetNextShadow has found every required entry
                     // filled and the load has reached StartLoad. setPressed keeps repeated load
                     // messages from saving twice.
@@ -693,7 +690,7 @@ namespace AlviVik
                 }
 
                 // Check for autogathering threshold
-                if (forceSampleN >= Settings.ReadLoad && Settings.AutoMode && !threshMet && gotMMVal)
+                if (forceSampleKN >= Settings.ReadLoad && Settings.AutoMode && !threshMet && gotMMVal)
                 {
                     threshMet = true;
                     // mmValS is always in millimetres whatever the display units, so 0.1 means 0.1
@@ -736,7 +733,7 @@ namespace AlviVik
                 }
 
                 // Re-arms the capture only after the load falls back under ReadLoad.
-                if (forceSampleN < Settings.ReadLoad)
+                if (forceSampleKN < Settings.ReadLoad)
                 {
                     threshMet = false;
                 }

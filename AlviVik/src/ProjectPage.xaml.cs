@@ -139,8 +139,6 @@ namespace AlviVik
             barChart.PrimaryAxis.ActualRangeChanged += barPrimaryAxis_ActualRangeChanged;
             barChart.SecondaryAxis.ActualRangeChanged += barSecondaryAxis_ActualRangeChanged;
 
-            var tapGestureRecognizer = new TapGestureRecognizer();
-
             barChart.Series.Add(colSeries);
             lineChart.Series.Add(lineSeries);
 
@@ -852,31 +850,31 @@ namespace AlviVik
             double fVolt = (Convert.ToDouble(Value)) * 5 / Math.Pow(2, singleton.BITS);
             if (Intent == "l")
             {
-                double newtonValue = Settings.loadConst + Settings.loadLin * fVolt + Settings.loadQuad * Math.Pow(fVolt, 2) + Settings.loadCubic * Math.Pow(fVolt, 3);
-                double poundValue = newtonValue / 4.4482;
-                // Negative loads are shown as zero, but newtonValue itself, not the clamped
+                double loadKN = Settings.loadConst + Settings.loadLin * fVolt + Settings.loadQuad * Math.Pow(fVolt, 2) + Settings.loadCubic * Math.Pow(fVolt, 3);
+                double loadKip = loadKN / 4.4482;
+                // Negative loads are shown as zero, but loadKN itself, not the clamped
                 // string, is still used for the start and peak checks.
-                if (newtonValue < 0)
+                if (loadKN < 0)
                 {
                     knValS = "0";
                     kipValS = "0";
                 }
                 else
                 {
-                    knValS = newtonValue.ToString("F2");
-                    kipValS = poundValue.ToString("F2");
+                    knValS = loadKN.ToString("F2");
+                    kipValS = loadKip.ToString("F2");
                 }
                 if (testRunning)
                 {
                     // When the load first crosses StartLoad, the device and readings are reset
                     // once. readyToStart stays set until the load falls back below StartLoad, so
                     // Clear does not repeat during the same specimen.
-                    if (newtonValue >= Settings.StartLoad && !readyToStart)
+                    if (loadKN >= Settings.StartLoad && !readyToStart)
                     {
                         Clear();
                         readyToStart = true;
                     }
-                    else if (newtonValue < Settings.StartLoad)
+                    else if (loadKN < Settings.StartLoad)
                     {
                         readyToStart = false;
                     }
@@ -885,7 +883,7 @@ namespace AlviVik
                         // The peak only ever rises. It is compared in the unit the label currently
                         // shows, and the label is reset to the stored value whenever GetSpecimen
                         // runs.
-                        if (newtonValue > Convert.ToDouble(pkLoadLbl.Text))
+                        if (loadKN > Convert.ToDouble(pkLoadLbl.Text))
                         {
                             Device.BeginInvokeOnMainThread(() =>
                                 {
@@ -899,7 +897,7 @@ namespace AlviVik
                     }
                     else
                     {
-                        if (poundValue > Convert.ToDouble(pkLoadLbl.Text))
+                        if (loadKip > Convert.ToDouble(pkLoadLbl.Text))
                         {
                             Device.BeginInvokeOnMainThread(() =>
                             {
