@@ -7,7 +7,7 @@ namespace AlviVik
     /// </summary>
     public class EmptyStringConverter : IValueConverter
     {
-        public object Convert(object value, Type targetType, object paramter, System.Globalization.CultureInfo culture)
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             var str = (string)value;
 

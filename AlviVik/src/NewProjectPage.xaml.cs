@@ -57,7 +57,7 @@ namespace AlviVik
 
             string desc = "N/A";
             string jobNo = "N/A";
-            string bug = "N/A";
+            string boringNo = "N/A";
             string location = "N/A";
             string orient = "N/A";
             string wc = "N/A";
@@ -66,12 +66,12 @@ namespace AlviVik
             // are always overwritten.
             desc = String.IsNullOrEmpty(descriptionEntry.Text) ? "" : descriptionEntry.Text;
             jobNo = String.IsNullOrEmpty(jobNoEntry.Text) ? "" : jobNoEntry.Text;
-            bug = String.IsNullOrEmpty(boringNoEntry.Text) ? "" : boringNoEntry.Text;
+            boringNo = String.IsNullOrEmpty(boringNoEntry.Text) ? "" : boringNoEntry.Text;
             location = String.IsNullOrEmpty(locationEntry.Text) ? "" : locationEntry.Text;
             orient = String.IsNullOrEmpty(orientationEntry.Text) ? "" : orientationEntry.Text;
             wc = String.IsNullOrEmpty(waterContentEntry.Text) ? "" : waterContentEntry.Text;
 
-            dataAccess.AddNewProject(nameEntry.Text, desc, jobNo, bug, location, orient, wc);
+            dataAccess.AddNewProject(nameEntry.Text, desc, jobNo, boringNo, location, orient, wc);
             // The current project and a specimen counter reset to zero are set before the save, so
             // they are already set even when the save then fails.
             singleton.currentProject = nameEntry.Text;

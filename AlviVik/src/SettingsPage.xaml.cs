@@ -161,8 +161,7 @@ namespace AlviVik
         {
             // This relies on the button's parent being a Grid whose third child is the Entry. If
             // that layout changes, the cast fails.
-            var entries = ((Grid)((Button)sender).Parent).Children[2];
-            var entry = (Entry)entries;
+            var entry = (Entry)((Grid)((Button)sender).Parent).Children[2];
             // Text that does not parse as a number is left unchanged. The handlers store only typed
             // text, so the stored coefficient changes its sign here.
             if (double.TryParse(entry.Text, out double value))

@@ -186,7 +186,7 @@ namespace AlviVik
         ///Deletes every Specimen from the app. DropTable() flushes the database, the CreateTable() command reestablishes the DB, then the observable
         /// collection is emptied.
         /// </summary>
-        public void DeleteAllSpeciemens()
+        public void DeleteAllSpecimens()
         {
             lock (collisionLock)
             {

@@ -214,27 +214,27 @@ namespace AlviVik
 
             double saveForCon = 0, saveForInt = 0, saveForGap = 0;
 
-            double toKN = 0;
+            double toMetric = 0;
 
-            string tal = "";
+            string message = "";
 
             // Calculate cal slope and intercept
             forCon = (secondPointU - firstPointU) / (secondPointV - firstPointV);
             forInt = firstPointU - forCon * firstPointV;
 
-            // toKN setting
+            // toMetric setting
             switch (sensorToCal)
             {
                 case 0: // Load
                     // 4.44822162 kN per kip, 25.4 mm per inch. Wave time is the same in both unit
                     // systems.
-                    toKN = 4.44822162;
+                    toMetric = 4.44822162;
                     break;
                 case 1: // Disp
-                    toKN = 25.4;
+                    toMetric = 25.4;
                     break;
                 case 2: // Wave
-                    toKN = 1;
+                    toMetric = 1;
                     break;
             }
 
@@ -242,8 +242,8 @@ namespace AlviVik
             // device hold it in kN or mm.
             if (Settings.Units)
             {
-                forCon *= toKN;
-                forInt *= toKN;
+                forCon *= toMetric;
+                forInt *= toMetric;
             }
 
             // CrossheadPosition is scaled by 25.4, the inch-to-mm factor. Example: intercept 30
@@ -259,9 +259,9 @@ namespace AlviVik
             else
             {
                 // The division shows the metric line in the units the points were entered in.
-                saveForCon = forCon / toKN;
-                saveForInt = forInt / toKN;
-                saveForGap = forGap / toKN;
+                saveForCon = forCon / toMetric;
+                saveForInt = forInt / toMetric;
+                saveForGap = forGap / toMetric;
             }
 
             // Display Box
@@ -269,18 +269,18 @@ namespace AlviVik
             switch (sensorToCal)
             {
                 case 0:
-                    tal = "The calibration factor is: " + saveForCon.ToString("F3") + " + " + saveForInt.ToString("F3") + ", do you wish to save it?";
+                    message = "The calibration factor is: " + saveForCon.ToString("F3") + " + " + saveForInt.ToString("F3") + ", do you wish to save it?";
                     break;
                 case 1:
-                    tal = "The calibration factor is: " + saveForCon.ToString("F3") + " + " + saveForGap.ToString("F3") + " at the bottom crosshead position, do you wish to save it?";
+                    message = "The calibration factor is: " + saveForCon.ToString("F3") + " + " + saveForGap.ToString("F3") + " at the bottom crosshead position, do you wish to save it?";
                     break;
                 case 2:
-                    tal = "The calibration factor is: " + saveForCon.ToString("F3") + " + " + saveForInt.ToString("F3") + ", do you wish to save it?";
+                    message = "The calibration factor is: " + saveForCon.ToString("F3") + " + " + saveForInt.ToString("F3") + ", do you wish to save it?";
                     break;
             }
 
             // Only "Yes" stores and sends. "No" drops the computed factors.
-            if (await DisplayAlert("Calibration Complete", tal, "Yes", "No"))
+            if (await DisplayAlert("Calibration Complete", message, "Yes", "No"))
             {
                 // Send calibration to device
                 UserDialogs.Instance.ShowLoading("Sending Factors...");
@@ -344,8 +344,6 @@ namespace AlviVik
 
         protected void PlusMinus(object sender, EventArgs e)
         {
-            var strB = (Button)sender;
-
             // Text that is not a number, such as an emptied entry, is left as it is.
             Device.BeginInvokeOnMainThread(() =>
             {

@@ -77,11 +77,11 @@ namespace AlviVik
 
         protected void PlusMinus(object sender, EventArgs e)
         {
-            var strB = (Button)sender;
+            var button = (Button)sender;
             // Assumes the button sits in a Grid whose third child is the entry to negate. Text that
             // is not a number is left as it is. The handlers store only typed text, so the stored
             // value changes its sign here.
-            var current = (Entry)((Grid)strB.Parent).Children[2];
+            var current = (Entry)((Grid)button.Parent).Children[2];
             if (double.TryParse(current.Text, out double value))
             {
                 current.Text = (value * -1.0).ToString("F2");
