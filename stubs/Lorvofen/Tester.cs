@@ -163,8 +163,12 @@ namespace Lorvofen
             }
         }
 
-        /// <summary>Stores a factor line, its id and its value: "L112.5".</summary>
-        void Store(string s) => Factors[s.Substring(0, 2)] = double.Parse(s.Substring(2), CultureInfo.InvariantCulture);
+        /// <summary>Stores a factor line, its id and its value: "L112.5"; a line it cannot read is not stored.</summary>
+        void Store(string s)
+        {
+            if (s.Length > 2 && double.TryParse(s.Substring(2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
+                Factors[s.Substring(0, 2)] = value;
+        }
 
         class Characteristic : IGattCharacteristic
         {
